@@ -3,7 +3,6 @@ using Common.Server;
 using Common.Utility;
 using Flurl.Http;
 using Prisafen.CloudBackup.Common.Encryption;
-using Prisafen.CloudBackup.Common.Update;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,6 +14,8 @@ using System.Text;
 
 namespace Prisafen.CloudBackup.Common.Activation
 {
+    using Utility = global::Common.Utility.Utility;
+
     /// <summary>
     /// Client for the backup backend. Every call posts a JSON-RPC style request to ServiceUrl and
     /// blocks on .Result, so each public method runs synchronously.
@@ -236,7 +237,7 @@ namespace Prisafen.CloudBackup.Common.Activation
                     // Reads the error body to tell an outdated service apart from other failures;
                     // this blocks the thread as well.
                     var task = ((FlurlHttpException) exception.InnerException).GetResponseJsonAsync<CloudBackupResponseResult>();
-                    result.ServiceOutdated = task.Result.Error == "ServiceOutdated";
+                    result.ServiceOutdated = task.Result?.Error == "ServiceOutdated";
                 }
                 return result;
             }

@@ -1,7 +1,31 @@
 using System;
+using System.Collections.Generic;
+using Common.Server;
 
 namespace Prisafen.CloudBackup.Common.Activation
 {
+    /// <summary>
+    /// Calls of the licence API, as CloudBackupActivator makes them.
+    /// </summary>
+    public interface IActivator
+    {
+        ActivationInfo Activate(string activationCode, string serviceId, string installationId, string passwordSalt);
+        bool IsLoggedIn(string serviceId, string installationId);
+        CloudBackupResponse<LoginResponse> Login(string serviceId, string installationId);
+        void SetDescription(string serviceId, string installationId, string description);
+        void NotifySuccess(string serviceId, string installationId, NotifyAction action, string name, DateTime startTime, DateTime endTime);
+        void Notify(string serviceId, string installationId, NotifyAction action, string name, DateTime startTime, DateTime endTime, bool error, NotificationContextData context);
+        BackupInfo Info(string serviceId, string installationId);
+        ExpireInfo ExpireInfo(string serviceId, string installationId);
+        StatsResponse Stats(string serviceId, string installationId);
+        List<HistoryRecord> ImapErrorsHistory(string serviceId, string installationId);
+        List<HistoryRecord> History(string serviceId, string installationId, bool withErrors = false);
+        bool ValidateToken(string serviceId, string installationId, string oneTimeToken, TokenContext context);
+        ConfigResponse Config(string serviceId, string installationId);
+        string GenerateTrialToken(string installationId);
+        string GeneratePaymentToken(string serviceId, string installationId);
+    }
+
     /// <summary>
     /// Result of activation; Valid is false on failure and Message then holds the exception text.
     /// </summary>
