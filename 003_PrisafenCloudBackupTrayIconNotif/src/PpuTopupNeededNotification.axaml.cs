@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Interactivity;
 using Avalonia.Input;
-using Prisafen.CloudBackup.Common.ApplicationInfo;
 
 namespace Prisafen.CloudBackup.TrayIcon.Notifications
 {
