@@ -27,3 +27,21 @@ public class VersionData
     [JsonProperty(PropertyName = "time")] 
     public DateTime Time { get; set; }
 }
+
+public class BackupData
+{
+    [JsonProperty(PropertyName = "id")] 
+    public string Id { get; set; }
+
+    [JsonProperty(PropertyName = "name")] 
+    public string Name { get; set; }
+
+    [JsonProperty(PropertyName = "metadata")] 
+    public System.Collections.Generic.IDictionary<string, string> Metadata { get; set; }
+
+    [JsonProperty(PropertyName = "schedule")] 
+    public BackupDataSchedule BackupDataSchedule { get; set; }
+
+    [JsonProperty(PropertyName = "versions")] 
+    public System.Collections.Generic.List<VersionData> Versions { get; set; }
+}

@@ -3,7 +3,10 @@
 # IMAP and POP3 server, on 127.0.0.1 (IMAP port $MAIL_IMAP_PORT, POP3 port $MAIL_POP3_PORT), with
 # no TLS, users from $MAIL_DIR/passwd (user:{PLAIN}password lines; tests add their own) and
 # Maildirs under $MAIL_DIR/mail. Installs Dovecot when missing. Stop it with stop.sh.
+# It also maps the licence API's host name (api. + the backend domain) to 127.0.0.1 in /etc/hosts,
+# where nothing answers: the API stays unreachable, and the diagnostics' name lookup resolves.
 set -euo pipefail
+grep -q ' api.cloudbackupnazwa.pl$' /etc/hosts || echo '127.0.0.1 api.cloudbackupnazwa.pl' >> /etc/hosts
 dir=${MAIL_DIR:-/tmp/backend-dovecot}
 imap_port=${MAIL_IMAP_PORT:-10143}
 pop3_port=${MAIL_POP3_PORT:-10110}

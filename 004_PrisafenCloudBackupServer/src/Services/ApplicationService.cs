@@ -2,7 +2,6 @@ using Prisafen.CloudBackup.Common;
 using Prisafen.CloudBackup.Common.Utility;
 using System;
 using System.IO;
-using Prisafen.CloudBackup.Server.Utility;
 using Server;
 using Common.Server;
 using Common.Serialization;

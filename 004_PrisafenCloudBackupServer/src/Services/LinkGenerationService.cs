@@ -1,6 +1,6 @@
 using Prisafen.CloudBackup.Common.Activation;
 using Prisafen.CloudBackup.Common.Utility;
-using ProgramExtender;
+using static Prisafen.CloudBackup.Server.ProgramExtender;
 using Server;
 using System;
 
@@ -9,6 +9,9 @@ namespace Prisafen.CloudBackup.Server.Services
 {
     public static class LinkGenerationService
     {
+        // The shared settings, under the name of their class, so that both the type's and the object's members are found.
+        private static ExtraServerSettings ExtraServerSettings => ProgramExtender.ExtraServerSettings;
+
         /// <summary>
         /// Refreshes the cached renewal link from the latest expiry check. A failed check leaves
         /// the stored trial flag as it was, so the link decisions below use the last known state.

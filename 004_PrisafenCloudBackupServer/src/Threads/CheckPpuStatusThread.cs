@@ -16,6 +16,9 @@ namespace Prisafen.CloudBackup.Server.Threads
     /// </summary>
     public class CheckPpuStatusThread : AbstractBackgroundThread
     {
+        // The shared settings, under the name of their class, so that both the type's and the object's members are found.
+        private static ExtraServerSettings ExtraServerSettings => ProgramExtender.ExtraServerSettings;
+
         protected override async Task DoWork()
         {
             var lastCheck = ExtraServerSettings.NextPpuCheck;

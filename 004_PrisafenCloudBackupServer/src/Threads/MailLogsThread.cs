@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Common.Logging;
 using Common.Utility;
 using Prisafen.CloudBackup.Common;
-using Prisafen.CloudBackup.Server.Utility;
 using Server;
 
 namespace Prisafen.CloudBackup.Server.Threads
