@@ -96,6 +96,17 @@ public class MailClientTests
         Assert.True(MailHelper.CheckIfExceptionIsImapRelated(error));
     }
 
+    [Fact]
+    public void MailServiceTellsGoodBadCredentialsAndUnreachableServers()
+    {
+        var service = new Prisafen.CloudBackup.Server.Services.MailService();
+        Assert.True(service.CheckConnection(MailServer.Options(MailServer.NewUser())));
+        Assert.Null(service.CheckConnection(MailServer.Options(MailServer.NewUser(), password: "wrong")));
+        var closed = MailServer.Options("x");
+        closed["mail-client-port"] = "1";
+        Assert.False(service.CheckConnection(closed));
+    }
+
     private static T Call<T>(object client, string name, params object[] args)
         => (T)typeof(MailBackupClient).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic, args.Select(a => a.GetType()).ToArray())!.Invoke(client, args);
 
