@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Common.Serialization;
 using Common.WebServer;
 using Flurl.Http.Testing;
@@ -16,10 +15,7 @@ public class BlockSizeTests
 {
     private static async Task<(HttpStatusCode, string)> Put(string body)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         using var stop = new CancellationTokenSource();
         var server = new RestServer(port, typeof(Startup).Assembly).RunAsync(stop.Token);
         using var http = new HttpClient();

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using Common.Serialization;
 using Prisafen.CloudBackup.Server;
 using Server;
@@ -16,10 +15,7 @@ public class ServerStartTests
     public async Task ServerStartServesTheBlockSizeAndStopsWithCleanUp()
     {
         var dir = Directory.CreateTempSubdirectory("serverstart").FullName;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         var output = Path.GetRelativePath(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../..")), AppContext.BaseDirectory);
         var start = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/ServerStart", output, "ServerStart.dll");
         using var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{start}\" \"{dir}\" {port}") { RedirectStandardOutput = true })!;

@@ -30,6 +30,15 @@ public static class TestServer
 
     public static Connection Db => Program.DataConnection;
 
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     public static IRunnerData[] Queued => Program.WorkThread.CurrentTasks.ToArray();
 
     public static string Target(string name) => "file://" + Path.Combine(Dir, "remote", MD5HashHelper.GetHexHash(name));
