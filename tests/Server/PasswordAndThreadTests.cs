@@ -62,10 +62,11 @@ public class PasswordAndThreadTests
     {
         public readonly T Thread = new();
 
-        /// <summary>One pass of the thread; it ends in the wait for the next pass, which is cancelled.</summary>
-        public async Task Pass()
+        /// <summary>One pass of the thread; it ends in the wait for the next pass, cancelled after the given time.</summary>
+        public async Task Pass(int waitMilliseconds = 0)
         {
-            typeof(AbstractBackgroundThread).GetField("StoppingToken", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(Thread, new CancellationToken(true));
+            using var stop = new CancellationTokenSource(waitMilliseconds);
+            typeof(AbstractBackgroundThread).GetField("StoppingToken", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(Thread, stop.Token);
             var work = (Task)typeof(T).GetMethod("DoWork", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(Thread, null)!;
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => work);
         }
@@ -159,7 +160,8 @@ public class PasswordAndThreadTests
         using (var zip = SharpCompress.Archives.Zip.ZipArchive.Open(new MemoryStream(MailLogHelper.CreateImapLogsZipFile())))
             Assert.Equal(new[] { "old-mail-backup.log", "standard-mail-backup.log" }, zip.Entries.Select(e => e.Key).OrderBy(k => k));
 
-        await new Probe<MailLogsThread>().Pass();
+        ProgramExtender.ExtraServerSettings.MailLogsCheckInterval = "1s";
+        await new Probe<MailLogsThread>().Pass(2500);
         global::Common.Logging.MailLog.WriteInformationMessage("tag", "id", "mail message");
         Assert.Contains("mail message", File.ReadAllText(Path.Combine(dir, MailLogHelper.CreateLogFileName())));
         MailLogHelper.DeleteOldFiles(30);
