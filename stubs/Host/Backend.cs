@@ -7,16 +7,12 @@ namespace Common.Interface
     {
         string Name { get; }
         bool IsFolder { get; }
-        long Size { get; }
-        DateTime LastModification { get; }
     }
 
     public class FileEntry : IFileEntry
     {
         public string Name { get; set; }
         public bool IsFolder { get; set; }
-        public long Size { get; set; }
-        public DateTime LastModification { get; set; }
     }
 
     public interface IBackend : IDisposable
@@ -90,10 +86,8 @@ namespace Common.DynamicLoader
 
         public string[] DNSName => null;
 
-        public IEnumerable<IFileEntry> List() => new DirectoryInfo(m_path).EnumerateFileSystemInfos().Select(x => new FileEntry
-        {
-            Name = x.Name, IsFolder = x is DirectoryInfo, Size = x is FileInfo f ? f.Length : -1, LastModification = x.LastWriteTimeUtc
-        }).ToList();
+        public IEnumerable<IFileEntry> List() =>
+            new DirectoryInfo(m_path).EnumerateFileSystemInfos().Select(x => new FileEntry { Name = x.Name, IsFolder = x is DirectoryInfo }).ToList();
 
         public void Get(string remotename, string filename) => File.Copy(Full(remotename), filename, true);
 

@@ -27,9 +27,7 @@ namespace Common.Serialization
         string Name { get; set; }
         string TargetURL { get; set; }
         string DBPath { get; set; }
-        string[] Sources { get; set; }
         ISetting[] Settings { get; set; }
-        Utility.IFilter[] Filters { get; set; }
         IDictionary<string, string> Metadata { get; set; }
     }
 
@@ -46,12 +44,7 @@ namespace Common.Serialization
 
     public interface INotification
     {
-        NotificationType Type { get; }
-        string Title { get; }
-        string Message { get; }
-        string BackupID { get; }
         string Action { get; }
-        string MessageID { get; }
     }
 
     /// <summary>JSON (Newtonsoft) with the host's interfaces read as its own classes.</summary>

@@ -18,9 +18,7 @@ namespace Server.Database
         public string Name { get; set; }
         public string TargetURL { get; set; }
         public string DBPath { get; set; }
-        public string[] Sources { get; set; } = Array.Empty<string>();
         public ISetting[] Settings { get; set; } = Array.Empty<ISetting>();
-        public IFilter[] Filters { get; set; } = Array.Empty<IFilter>();
         public IDictionary<string, string> Metadata { get; set; } = new Dictionary<string, string>();
     }
 

@@ -15,8 +15,6 @@ namespace Server
 
     public class Filter : IFilter
     {
-        public long Order { get; set; }
-        public bool Include { get; set; }
         public string Expression { get; set; }
     }
 
@@ -65,25 +63,19 @@ namespace Server
             BackupService = backupService;
             ServerSettingsService = serverSettingsService;
             TaskService = taskService;
-            TrialService = trialService;
             ChangePasswordService = changePasswordService;
             ApplicationService = applicationService;
             NotificationService = notificationService;
             UpdateService = updateService;
-            SimpleEncryption = simpleEncryption;
-            MailService = mailService;
         }
 
         public IBackupService BackupService { get; }
         public IServerSettingsService ServerSettingsService { get; }
         public ITaskService TaskService { get; }
-        public ITrialService TrialService { get; }
         public IChangePasswordService ChangePasswordService { get; }
         public IApplicationService ApplicationService { get; }
         public INotificationService NotificationService { get; }
         public IUpdateService UpdateService { get; }
-        public Common.DynamicLoader.Interface.ISimpleEncryption SimpleEncryption { get; }
-        public IMailService MailService { get; }
     }
 
     public interface IRunnerData
@@ -136,13 +128,6 @@ namespace Server
                 Program.StatusEventNotifyer.SignalNewEvent();
             }
         }, token);
-
-        /// <summary>Waits until the queue is empty and no task runs.</summary>
-        public void WaitForIdle()
-        {
-            while (CurrentTask != null || CurrentTasks.Count > 0)
-                Thread.Sleep(100);
-        }
     }
 
     public class RunnerData : IRunnerData
