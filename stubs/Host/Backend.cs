@@ -40,8 +40,42 @@ namespace Common.Interface
     /// <summary>An error whose message is meant for the user.</summary>
     public class UserInformationException : Exception
     {
-        public UserInformationException(string message) : base(message) { }
+        public UserInformationException(string message, string helpId = null) : base(message) { HelpID = helpId; }
+
+        public string HelpID { get; }
     }
+
+    public enum TaskControlState { Run, Pause, Stop }
+
+    public enum OperationPhase
+    {
+        Backup_Begin, Backup_ProcessingFiles, Backup_Complete,
+        BackupMail_FetchAllFolders, BackupMail_FetchEmails,
+        Restore_Initialize, Restore_CreateLocalDatabase, Restore_List, Restore_PreRestoreVerify, Restore_CreateFileList,
+        Restore_ScanForExistingFiles, Restore_ScanForLocalBlocks, Restore_PostRestoreVerify, Restore_ProcessingRemoteBlocks, Restore_Complete,
+        ChangeBlockSize_Prepare, ChangeBlockSize_Running, ChangeBlockSize_Complete,
+        ChangeEncryptionPassword_Prepare, ChangeEncryptionPassword_Running, ChangeEncryptionPassword_PrepareDatabase, ChangeEncryptionPassword_Complete,
+        AutoRepair_Started, AutoRepair_ApplySolution, AutoRepair_Complete,
+    }
+
+    /// <summary>Where an operation is: its phase, its progress from 0 to 1 and the files it counted.</summary>
+    public interface IOperationProgressUpdater
+    {
+        OperationPhase Phase { get; }
+        float Progress { get; }
+        void UpdatePhase(OperationPhase phase);
+        void UpdateProgress(float progress);
+        void UpdatefileCount(long filecount, long filesize, bool done);
+    }
+
+    public interface IBasicResults
+    {
+        IOperationProgressUpdater OperationProgressUpdater { get; }
+        TaskControlState TaskControlRendevouz();
+        DateTime EndTime { get; set; }
+    }
+
+    public interface IRestoreResults : IBasicResults { }
 
     public enum FailureBackupReason
     {

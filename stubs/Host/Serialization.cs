@@ -27,6 +27,7 @@ namespace Common.Serialization
         string Name { get; set; }
         string TargetURL { get; set; }
         string DBPath { get; set; }
+        string[] Sources { get; set; }
         ISetting[] Settings { get; set; }
         IDictionary<string, string> Metadata { get; set; }
     }

@@ -18,6 +18,7 @@ namespace Server.Database
         public string Name { get; set; }
         public string TargetURL { get; set; }
         public string DBPath { get; set; }
+        public string[] Sources { get; set; } = Array.Empty<string>();
         public ISetting[] Settings { get; set; } = Array.Empty<ISetting>();
         public IDictionary<string, string> Metadata { get; set; } = new Dictionary<string, string>();
     }
@@ -143,6 +144,12 @@ namespace Server.Database
                 schedule.ID = m_store.Schedules.Select(x => x.ID).DefaultIfEmpty(0).Max() + 1;
             schedule.Tags = new[] { tag };
             m_store.Schedules.Add((Schedule)Copy(schedule));
+        });
+
+        public void DeleteBackup(string id) => Change(() =>
+        {
+            m_store.Backups.RemoveAll(x => x.ID == id);
+            m_store.Schedules.RemoveAll(x => x.Tags != null && x.Tags.Contains("ID=" + id));
         });
 
         public void SetMetadata(IDictionary<string, string> values, long id) => Change(() =>

@@ -185,26 +185,154 @@ namespace Server
             return options;
         }
 
+        private class HandlerCreators : Common.DynamicLoader.DynamicLoader<Common.Core.IHandlerCreator>
+        {
+            protected override string[] Subfolders => new[] { "." };
+            protected override string GetInterfaceKey(Common.Core.IHandlerCreator item) => item.GetType().FullName;
+        }
+
+        /// <summary>The plug-in's factory of operations, found among the assemblies beside the host start.</summary>
+        private static readonly Lazy<Common.Core.IHandlerCreator> s_creator = new(() => new HandlerCreators().Interfaces.FirstOrDefault()
+            ?? throw new NotSupportedException("No plug-in offers the project's operations"));
+
         /// <summary>Runs the task's operation; an error is logged and kept in the error log, and null returned.</summary>
         public static object Run(IRunnerData data, bool fromQueue)
         {
+            using var abort = new CancellationTokenSource();
+            var backupOperation = data.Operation is OperationType.Backup or OperationType.MailBackup or OperationType.BackupRepair;
             try
             {
-                if (Program.LiveControl.ServiceExpired && data.Operation is OperationType.Backup or OperationType.MailBackup)
+                if (Program.LiveControl.ServiceExpired && backupOperation)
                     throw new UserInformationException("The service has expired: no backup runs");
-                var options = GetOptions(data);
-                return data.Operation switch
-                {
-                    OperationType.List => Core.ListResults.FromRemote(data.Backup.TargetURL, options),
-                    _ => throw new NotSupportedException($"The operation {data.Operation} is not available in this host"),
-                };
+                var result = Run(data, new Core.Options(GetOptions(data)), abort);
+                if (backupOperation) Succeeded(data.Backup);
+                return result;
             }
             catch (Exception ex)
             {
                 Log.WriteErrorMessage(LOGTAG, "RunFailed", ex, "Task {0} ({1}) failed: {2}", data.TaskID, data.Operation, ex.Message);
                 Program.DataConnection.LogError(data.BackupID, $"{data.Operation} failed: {ex.Message}", ex);
+                if (backupOperation && Utility.GetFailureBackupReason(ex) is var reason && reason != FailureBackupReason.None) Failed(data.Backup, reason);
                 return null;
             }
+        }
+
+        private static object Run(IRunnerData data, Core.Options options, CancellationTokenSource abort)
+        {
+            var url = data.Backup.TargetURL;
+            var creator = s_creator;
+            switch (data.Operation)
+            {
+                case OperationType.Backup:
+                    var backup = new Core.BackupResults(abort.Token);
+                    using (var handler = new Core.Operation.BackupHandler(url, options, backup, abort)) handler.Run(data.Backup.Sources, null);
+                    return backup;
+                case OperationType.MailBackup:
+                    var mail = new Core.MailBackupResults(abort.Token);
+                    var mailBackup = creator.Value.CreateMailBackupHandler(url, options, abort);
+                    mailBackup.Initialize(mail);
+                    mailBackup.Run();
+                    return mail;
+                case OperationType.MailRestore:
+                    var mailRestored = new Core.MailRestoreResults();
+                    var mailRestore = creator.Value.CreateMailRestoreHandler(url, options);
+                    mailRestore.Initialize(mailRestored);
+                    mailRestore.Run(data.FilterStrings);
+                    return mailRestored;
+                case OperationType.Restore or OperationType.OtherRestore:
+                    var restored = new Core.RestoreResults();
+                    new Core.Operation.RestoreHandler(url, options, restored).Run(data.FilterStrings, null);
+                    return restored;
+                case OperationType.Repair or OperationType.RepairUpdate:
+                    new Core.Operation.RepairHandler(url, options, new Core.RepairResults()).Run();
+                    return null;
+                case OperationType.List:
+                    var list = new Core.ListResults();
+                    new Core.Operation.ListFilesHandler(url, options, list).Run(data.FilterStrings, null);
+                    return list;
+                case OperationType.Delete or OperationType.Operation_Delete:
+                    if (Utility.ParseBool(options.RawOptions.GetValueOrDefault("delete-remote-files"), false))
+                        new Core.Operation.RemoveRemoteBackupsHandler(url, options, new Core.RemoveRemoteBackupsResults()).Run();
+                    if (Utility.ParseBool(options.RawOptions.GetValueOrDefault("delete-local-db"), false) && File.Exists(options.Dbpath))
+                        File.Delete(options.Dbpath);
+                    Program.DataConnection.DeleteBackup(data.Backup.ID);
+                    return null;
+                case OperationType.DeleteAll:
+                    using (var target = (Common.Interface.IListableBackend)Common.DynamicLoader.BackendLoader.GetBackend(url, options.RawOptions))
+                        foreach (var entry in target.List())
+                            if (entry.IsFolder) target.DeleteFolder(entry.Name); else target.Delete(entry.Name);
+                    return null;
+                case OperationType.DeleteLatest or OperationType.Operation_Remove:
+                    Core.Operation.VersionRemover.Remove(url, options, options.Version ?? new[] { 0L });
+                    return null;
+                case OperationType.Operation_RemoveAllRemoteFilesets:
+                    new Core.Operation.RemoveRemoteBackupsHandler(url, options, new Core.RemoveRemoteBackupsResults()).Run();
+                    return null;
+                case OperationType.Operation_RemoveUnfinishedFilesets:
+                    var cleanup = creator.Value.CreateAbortionCleanupHandler(url, options);
+                    cleanup.Initialize(new Core.AbortionCleanupResults());
+                    cleanup.Run();
+                    return null;
+                case OperationType.BackupRepair:
+                    var repaired = new Core.AutoRepairResults(abort.Token);
+                    var repair = creator.Value.CreateAutoRepairHandler(url, options, abort);
+                    repair.Initialize(repaired);
+                    repair.Run(data.Backup.Sources, null);
+                    return repaired;
+                case OperationType.ChangedPassword:
+                    var password = creator.Value.CreateChangePasswordHandler(url, options);
+                    password.Initialize(new Core.ChangePasswordResults());
+                    password.Run();
+                    var changed = Program.DataConnection.GetBackup(data.Backup.ID);
+                    changed.Metadata.Remove("ChangingPassword");
+                    changed.Settings = changed.Settings.Where(s => s.Name != "passphrase")
+                        .Append(new Database.Setting { Name = "passphrase", Value = options.RawOptions["new-salted-passphrase"] }).ToArray();
+                    Program.DataConnection.AddOrUpdateBackup(changed);
+                    return null;
+                case OperationType.ChangedDblockSize:
+                    var blockSize = creator.Value.CreateChangeBlockSizeHandler(url, options);
+                    blockSize.Initialize(new Core.ChangeBlockSizeResults(), abort);
+                    var copy = new RunnerData { Backup = data.BackupCopy, ExtraOptions = data.UploadOptions };
+                    blockSize.Run(new Core.Options(GetOptions(copy)));
+                    var fix = Utility.ParseBool(data.UploadOptions.GetValueOrDefault("fixInterruptedChangeBlock"), false);
+                    foreach (var b in new[] { data.Backup, data.BackupCopy }.Select(b => Program.DataConnection.GetBackup(b.ID)).Where(b => b != null))
+                    {
+                        if (fix ? b.ID == data.Backup.ID : b.Metadata.TryGetValue("ToBeDeleted", out var toBeDeleted) && toBeDeleted == "True")
+                            Program.DataConnection.DeleteBackup(b.ID);
+                        else if (b.Metadata.Remove("ChangingDblockSize"))
+                            Program.DataConnection.SetMetadata(b.Metadata, long.Parse(b.ID));
+                    }
+                    return null;
+                default:
+                    throw new NotSupportedException($"The operation {data.Operation} is not available in this host");
+            }
+        }
+
+        /// <summary>A backup that succeeded is no longer in repair.</summary>
+        private static void Succeeded(IBackup backup)
+        {
+            var stored = Program.DataConnection.GetBackup(backup.ID);
+            if (stored == null) return;
+            var now = Utility.SerializeDateTime(DateTime.UtcNow);
+            stored.Metadata.TryAdd("BackupCreated", now);
+            stored.Metadata["LastBackupDate"] = now;
+            stored.Metadata["LastBackupFinished"] = now;
+            stored.Metadata["FailureReason"] = FailureBackupReason.None.ToString();
+            Program.DataConnection.SetMetadata(stored.Metadata, long.Parse(stored.ID));
+            var settings = Program.DataConnection.ApplicationSettings;
+            settings.InRepairBackups = string.Join(",", (settings.InRepairBackups ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Where(x => x != backup.ID));
+        }
+
+        /// <summary>A backup that failed for a known reason is flagged for repair at the next start.</summary>
+        private static void Failed(IBackup backup, FailureBackupReason reason)
+        {
+            var stored = Program.DataConnection.GetBackup(backup.ID);
+            if (stored == null) return;
+            stored.Metadata["FailureReason"] = reason.ToString();
+            Program.DataConnection.SetMetadata(stored.Metadata, long.Parse(stored.ID));
+            var settings = Program.DataConnection.ApplicationSettings;
+            var ids = (settings.InRepairBackups ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
+            if (!ids.Contains(backup.ID)) settings.InRepairBackups = string.Join(",", ids.Append(backup.ID));
         }
     }
 }

@@ -11,6 +11,8 @@ using Core.Database;
 
 namespace Prisafen.CloudBackup.Core.Operation;
 
+using Common = global::Common;
+
 /// <summary>
 /// Removes remote volumes the local database still lists as not verified, both from the backend and
 /// from the database, inside one transaction.

@@ -18,6 +18,8 @@ using Core.Operation;
 
 namespace Prisafen.CloudBackup.Core.Operation
 {
+    using Common = global::Common;
+
     public class ChangeBlockSizeHandler : Handler, IChangeBlockSizeHandler
     {
         private static readonly string LogTag = Log.LogTagFromType<ChangeBlockSizeHandler>();
