@@ -110,13 +110,13 @@ namespace Prisafen.CloudBackup.MailClient
 		}
 
 		/// <summary>
-		/// Finds the message by its Message-Id, or by its subject when it has none. The folder must
-		/// be open.
+		/// Finds the message by its Message-Id; without one by its subject, or without a subject by
+		/// the day it was sent. The folder must be open.
 		/// </summary>
 		public override IList<UniqueId> SearchMessage(IMailFolder folder, MimeMessage message)
-			=> folder.Search(string.IsNullOrEmpty(message.MessageId)
-				? SearchQuery.SubjectContains(message.Subject ?? string.Empty)
-				: SearchQuery.HeaderContains("Message-Id", message.MessageId));
+			=> folder.Search(!string.IsNullOrEmpty(message.MessageId) ? SearchQuery.HeaderContains("Message-Id", message.MessageId)
+				: !string.IsNullOrEmpty(message.Subject) ? SearchQuery.SubjectContains(message.Subject)
+				: SearchQuery.SentOn(message.Date.Date));
 
 		public override IList<UniqueId> SearchMessageWithRetry(IMailFolder folder, MimeMessage message, int retries)
 		{

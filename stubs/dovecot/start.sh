@@ -25,7 +25,7 @@ protocols = imap pop3
 listen = 127.0.0.1
 ssl = no
 disable_plaintext_auth = no
-auth_mechanisms = plain login
+auth_mechanisms = plain
 auth_failure_delay = 0
 first_valid_uid = 1
 mail_location = maildir:~/Maildir:LAYOUT=fs

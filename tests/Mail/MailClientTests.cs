@@ -91,7 +91,7 @@ public class MailClientTests
     [Fact]
     public void WrongPasswordFailsWithAnAuthenticationError()
     {
-        using var client = MailClientLoader.GetModule(MailServer.Options(MailServer.NewUser(), password: "wrong"));
+        using var client = MailClientLoader.GetModule(MailServer.Options(MailServer.WrongPasswordUser, password: "wrong"));
         var error = Assert.ThrowsAny<AuthenticationException>(() => client.Connect());
         Assert.True(MailHelper.CheckIfExceptionIsImapRelated(error));
     }
@@ -101,7 +101,7 @@ public class MailClientTests
     {
         var service = new Prisafen.CloudBackup.Server.Services.MailService();
         Assert.True(service.CheckConnection(MailServer.Options(MailServer.NewUser())));
-        Assert.Null(service.CheckConnection(MailServer.Options(MailServer.NewUser(), password: "wrong")));
+        Assert.Null(service.CheckConnection(MailServer.Options(MailServer.WrongPasswordUser, password: "wrong")));
         var closed = MailServer.Options("x");
         closed["mail-client-port"] = "1";
         Assert.False(service.CheckConnection(closed));

@@ -12,6 +12,9 @@ public static class MailServer
     public static readonly string ImapPort = Environment.GetEnvironmentVariable("MAIL_IMAP_PORT") ?? "10143";
     public static readonly string Pop3Port = Environment.GetEnvironmentVariable("MAIL_POP3_PORT") ?? "10110";
 
+    /// <summary>The user start.sh makes, whom the wrong-password tests all try, so that Dovecot does not raise its delay for repeated failures.</summary>
+    public const string WrongPasswordUser = "backup";
+
     public static string NewUser()
     {
         var user = "u" + Guid.NewGuid().ToString("N")[..12];

@@ -14,7 +14,8 @@ using Newtonsoft.Json;
 
 namespace Core.Operation
 {
-    /// <summary>Adds data to a backup: new blocks go into the current dblock volume, which is uploaded when full.</summary>
+    /// <summary>Adds data to a backup: new blocks go into the current dblock volume, which is uploaded when full.
+    /// It locks the database, as the backup's other stages do.</summary>
     public class BlockStore : IDisposable
     {
         private readonly BackendManager m_backend;
@@ -28,6 +29,11 @@ namespace Core.Operation
         public BlockStore(BackendManager backend, LocalDatabase db, IOptions options) { m_backend = backend; m_db = db; m_options = options; }
 
         public (long BlocksetId, long Length, string Hash) AddStream(Stream stream)
+        {
+            lock (m_db) return Add(stream);
+        }
+
+        private (long BlocksetId, long Length, string Hash) Add(Stream stream)
         {
             var buffer = new byte[m_options.Blocksize];
             using var blockHasher = HashAlgorithmHelper.Create(m_options.BlockHashAlgorithm);
@@ -47,7 +53,10 @@ namespace Core.Operation
             return (m_db.AddBlockset(length, fullHash, ids), length, fullHash);
         }
 
-        public long AddMetadata(byte[] blob) => m_db.AddMetadataset(AddStream(new MemoryStream(blob)).BlocksetId);
+        public long AddMetadata(byte[] blob)
+        {
+            lock (m_db) return m_db.AddMetadataset(Add(new MemoryStream(blob)).BlocksetId);
+        }
 
         private long AddBlock(string hash, byte[] data, int size)
         {
@@ -62,11 +71,16 @@ namespace Core.Operation
             using (var s = m_zip.CreateEntry(BlockVolumeReader.EntryName(hash), System.IO.Compression.CompressionLevel.Fastest).Open())
                 s.Write(data, 0, size);
             var id = m_db.AddBlock(hash, size, m_volumeId);
-            if ((m_size += size) >= ((Options)m_options).VolumeSize) Flush();
+            if ((m_size += size) >= ((Options)m_options).VolumeSize) Upload();
             return id;
         }
 
         public void Flush()
+        {
+            lock (m_db) Upload();
+        }
+
+        private void Upload()
         {
             if (m_zip == null) return;
             m_zip.Dispose();
