@@ -50,6 +50,12 @@ service pop3-login {
     port = 0
   }
 }
+# No growing delay for the IP that failed to log in: the tests fail on purpose.
+service anvil {
+  unix_listener anvil-auth-penalty {
+    mode = 0
+  }
+}
 passdb {
   driver = passwd-file
   args = scheme=PLAIN $dir/passwd

@@ -15,11 +15,20 @@ public static class MailServer
     /// <summary>The user start.sh makes, whom the wrong-password tests all try, so that Dovecot does not raise its delay for repeated failures.</summary>
     public const string WrongPasswordUser = "backup";
 
+    /// <summary>New users, all written to the passwd file at once: Dovecot reads it again at most once a second.</summary>
+    private static readonly Queue<string> s_users = CreateUsers(40);
+
+    private static Queue<string> CreateUsers(int count)
+    {
+        var users = Enumerable.Range(0, count).Select(_ => "u" + Guid.NewGuid().ToString("N")[..12]).ToList();
+        File.AppendAllLines(Path.Combine(Dir, "passwd"), users.Select(u => $"{u}:{{PLAIN}}secret::::::"));
+        Thread.Sleep(1100);
+        return new Queue<string>(users);
+    }
+
     public static string NewUser()
     {
-        var user = "u" + Guid.NewGuid().ToString("N")[..12];
-        File.AppendAllText(Path.Combine(Dir, "passwd"), $"{user}:{{PLAIN}}secret::::::\n");
-        return user;
+        lock (s_users) return s_users.Dequeue();
     }
 
     /// <summary>The options a backup's settings hold, the password encrypted as the configuration stores it.</summary>

@@ -343,6 +343,7 @@ namespace Core.Operation
         public void DoRun(LocalDatabase dbparent, bool updating, IFilter filter, Func<IEnumerable<long>> filelistfilter)
         {
             using var backend = new BackendManager(m_backendurl, m_options, m_results.BackendWriter, dbparent);
+            using var transaction = dbparent.BeginTransaction();
             var volumes = backend.ListVolumes();
             foreach (var v in volumes.Where(v => v.Type == "dblock"))
             {
@@ -369,6 +370,7 @@ namespace Core.Operation
                     dbparent.AddFilesetEntry(filesetId, dbparent.AddFile(dbparent.GetOrAddPathPrefix(e.Path[..cut]), e.Path[cut..], blockset, meta), new DateTime(e.Time, DateTimeKind.Utc));
                 }
             }
+            transaction.Commit();
         }
 
         private static long Blockset(LocalDatabase db, List<(string Hash, long Size)> blocks, long length, string hash) =>
