@@ -317,7 +317,7 @@ namespace Server
             stored.Metadata.TryAdd("BackupCreated", now);
             stored.Metadata["LastBackupDate"] = now;
             stored.Metadata["LastBackupFinished"] = now;
-            stored.Metadata["FailureReason"] = FailureBackupReason.None.ToString();
+            stored.Metadata.Remove("FailureReason");
             Program.DataConnection.SetMetadata(stored.Metadata, long.Parse(stored.ID));
             var settings = Program.DataConnection.ApplicationSettings;
             settings.InRepairBackups = string.Join(",", (settings.InRepairBackups ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Where(x => x != backup.ID));

@@ -1,0 +1,100 @@
+using Common.Serialization;
+using Common.Utility;
+using Core;
+using Prisafen.CloudBackup.Core;
+using Server;
+using Xunit;
+using static Backend.Tests.Core.EngineJobsTests;
+using static Backend.Tests.Server.TestServer;
+
+namespace Backend.Tests.Core;
+
+[Collection("Server")]
+public class EngineRulesTests
+{
+    private static Options OptionsOf(IBackup backup, Dictionary<string, string> extra = null) =>
+        new(Runner.GetOptions(Runner.CreateTask(OperationType.Backup, backup, extra)));
+
+    [Fact]
+    public void InterruptedBlockSizeChangeOnlyDeletesTheTemporaryFolder()
+    {
+        Start(() =>
+        {
+            var (copy, _) = FileBackup("files");
+            copy.Metadata = new Dictionary<string, string> { ["ChangingDblockSize"] = "True", ["BackupCreated"] = "20260101T000000Z" };
+            Db.AddOrUpdateBackup(copy);
+            var (original, _) = FileBackup("files");
+            original.Metadata = new Dictionary<string, string> { ["ToBeDeleted"] = "True", ["BackupCreated"] = "20260101T000000Z" };
+            Db.AddOrUpdateBackup(original);
+        });
+        Assert.NotNull(Run(OperationType.Backup, Db.GetBackup("2")));
+        var folder = Path.Combine(Remote, MD5HashHelper.GetHexHash("files"));
+        var files = Directory.GetFiles(folder);
+        Directory.CreateDirectory(folder + ".temp");
+        File.WriteAllText(Path.Combine(folder + ".temp", "left-over"), "x");
+
+        Runner.Run(Assert.Single(Queued), true);
+        Assert.False(Directory.Exists(folder + ".temp"));
+        Assert.Equal(files, Directory.GetFiles(folder));
+        var kept = Assert.Single(Db.Backups);
+        Assert.Equal(("2", "False"), (kept.ID, kept.Metadata["ToBeDeleted"]));
+    }
+
+    [Fact]
+    public void PasswordChangeSkipsAVolumeItCannotDecrypt()
+    {
+        Start();
+        var (backup, _) = FileBackup("secret");
+        Run(OperationType.Backup, backup);
+        var remote = new Uri(backup.TargetURL).LocalPath;
+        var foreign = Path.Combine(remote, "backup-bforeign.dblock.zip.aes");
+        using (var output = File.Create(foreign))
+            SharpAESCrypt.SharpAESCrypt.Encrypt("other", new MemoryStream(new byte[] { 1, 2, 3 }), output);
+        var before = File.ReadAllBytes(foreign);
+
+        var options = OptionsOf(backup, new()
+        {
+            ["old-passphrase"] = "old", ["new-passphrase"] = "new", ["old-salted-passphrase"] = Db.ApplicationSettings.Passphrase, ["new-salted-passphrase"] = "new-salted",
+        });
+        var handler = new HandlerCreator().CreateChangePasswordHandler(backup.TargetURL, options);
+        var results = new ChangePasswordResults();
+        handler.Initialize(results);
+        handler.Run();
+        Assert.Equal(2, results.ChangedFiles);
+        Assert.Equal(before, File.ReadAllBytes(foreign));
+        Assert.Equal(global::Common.Interface.OperationPhase.ChangeEncryptionPassword_PrepareDatabase, results.OperationProgressUpdater.Phase);
+    }
+
+    [Fact]
+    public void AutoRepairSwitchesToTheSolutionsOfTheReasonItMeetsAndIgnoresNoReason()
+    {
+        Start();
+        var (backup, source) = FileBackup("repair");
+        Run(OperationType.Backup, backup);
+        File.WriteAllText(backup.DBPath, "not a database");
+
+        var none = new AutoRepairResults(default);
+        var noReason = new HandlerCreator().CreateAutoRepairHandler(backup.TargetURL, OptionsOf(backup), new CancellationTokenSource());
+        noReason.Initialize(none);
+        noReason.Run(new[] { source }, null);
+        Assert.False(none.Complete);
+        Assert.Equal(global::Common.Interface.OperationPhase.AutoRepair_Started, none.OperationProgressUpdater.Phase);
+
+        var results = new AutoRepairResults(default);
+        var handler = new HandlerCreator().CreateAutoRepairHandler(backup.TargetURL, OptionsOf(backup, new() { ["failure-reason"] = "RemoteFilesFoundWereNotListedInDatabase" }), new CancellationTokenSource());
+        handler.Initialize(results);
+        handler.Run(new[] { source }, null);
+        Assert.True(results.Complete);
+        Assert.Equal(2, ((ListResults)Run(OperationType.List, backup)).Filesets.Count());
+        Assert.Equal(Snapshot(source), Restored(backup, 0));
+    }
+
+    [Fact]
+    public void AbortionCleanupNeedsTheLocalDatabase()
+    {
+        Start();
+        var (backup, _) = FileBackup("never-run");
+        Run(OperationType.Operation_RemoveUnfinishedFilesets, backup);
+        Assert.StartsWith("Operation_RemoveUnfinishedFilesets failed: Database file does not exist", Assert.Single(Db.ErrorLogs).Message);
+    }
+}
