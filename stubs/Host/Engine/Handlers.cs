@@ -239,13 +239,19 @@ namespace Core.Operation
         }
     }
 
-    public class RestoreHandler
+    /// <summary>An operation on one backup's remote volumes, with the options and results it runs with.</summary>
+    public abstract class EngineOperation<TResults> where TResults : BasicResults
     {
-        private readonly string m_backendurl;
-        private readonly IOptions m_options;
-        private readonly RestoreResults m_results;
+        protected readonly string m_backendurl;
+        protected readonly IOptions m_options;
+        protected readonly TResults m_results;
 
-        public RestoreHandler(string backend, IOptions options, RestoreResults results) { m_backendurl = backend; m_options = options; m_results = results; }
+        protected EngineOperation(string backend, IOptions options, TResults results) { m_backendurl = backend; m_options = options; m_results = results; }
+    }
+
+    public class RestoreHandler : EngineOperation<RestoreResults>
+    {
+        public RestoreHandler(string backend, IOptions options, RestoreResults results) : base(backend, options, results) { }
 
         public static string GetCompressionModule(string filename) => "zip";
 
@@ -311,13 +317,9 @@ namespace Core.Operation
         }
     }
 
-    public class ListFilesHandler
+    public class ListFilesHandler : EngineOperation<ListResults>
     {
-        private readonly string m_backendurl;
-        private readonly IOptions m_options;
-        private readonly ListResults m_results;
-
-        public ListFilesHandler(string backend, IOptions options, ListResults results) { m_backendurl = backend; m_options = options; m_results = results; }
+        public ListFilesHandler(string backend, IOptions options, ListResults results) : base(backend, options, results) { }
 
         public void Run(IEnumerable<string> filterstrings, IFilter compositefilter)
         {
@@ -329,15 +331,11 @@ namespace Core.Operation
         }
     }
 
-    public class RecreateDatabaseHandler
+    public class RecreateDatabaseHandler : EngineOperation<BasicResults>
     {
-        private readonly string m_backendurl;
-        private readonly IOptions m_options;
-        private readonly BasicResults m_results;
+        public RecreateDatabaseHandler(string backend, IOptions options, RecreateDatabaseResults results) : base(backend, options, results) { }
 
-        public RecreateDatabaseHandler(string backend, IOptions options, RecreateDatabaseResults results) { m_backendurl = backend; m_options = options; m_results = results; }
-
-        internal RecreateDatabaseHandler(string backend, IOptions options, BasicResults results) { m_backendurl = backend; m_options = options; m_results = results; }
+        internal RecreateDatabaseHandler(string backend, IOptions options, BasicResults results) : base(backend, options, results) { }
 
         /// <summary>Fills the database from the remote volumes: every block volume, and the versions the filter selects (all when it selects none).</summary>
         public void DoRun(LocalDatabase dbparent, bool updating, IFilter filter, Func<IEnumerable<long>> filelistfilter)
@@ -380,13 +378,9 @@ namespace Core.Operation
     }
 
     /// <summary>Rebuilds the local database from the remote volumes.</summary>
-    public class RepairHandler
+    public class RepairHandler : EngineOperation<RepairResults>
     {
-        private readonly string m_backendurl;
-        private readonly IOptions m_options;
-        private readonly RepairResults m_results;
-
-        public RepairHandler(string backend, IOptions options, RepairResults results) { m_backendurl = backend; m_options = options; m_results = results; }
+        public RepairHandler(string backend, IOptions options, RepairResults results) : base(backend, options, results) { }
 
         public void Run(IFilter filter = null)
         {
@@ -397,13 +391,9 @@ namespace Core.Operation
     }
 
     /// <summary>Deletes the block volumes that no version uses any more.</summary>
-    public class CompactHandler
+    public class CompactHandler : EngineOperation<CompactResults>
     {
-        private readonly string m_backendurl;
-        private readonly IOptions m_options;
-        private readonly CompactResults m_results;
-
-        public CompactHandler(string backend, IOptions options, CompactResults results) { m_backendurl = backend; m_options = options; m_results = results; }
+        public CompactHandler(string backend, IOptions options, CompactResults results) : base(backend, options, results) { }
 
         public void Run()
         {
@@ -420,13 +410,9 @@ namespace Core.Operation
     }
 
     /// <summary>Deletes the remote volumes the database doesn't know, and forgets the ones the remote side lacks.</summary>
-    public class PurgeBrokenFilesHandler
+    public class PurgeBrokenFilesHandler : EngineOperation<PurgeBrokenFilesResults>
     {
-        private readonly string m_backendurl;
-        private readonly IOptions m_options;
-        private readonly PurgeBrokenFilesResults m_results;
-
-        public PurgeBrokenFilesHandler(string backend, IOptions options, PurgeBrokenFilesResults results) { m_backendurl = backend; m_options = options; m_results = results; }
+        public PurgeBrokenFilesHandler(string backend, IOptions options, PurgeBrokenFilesResults results) : base(backend, options, results) { }
 
         public void Run(IFilter filter = null)
         {
@@ -442,13 +428,9 @@ namespace Core.Operation
     }
 
     /// <summary>Deletes every remote volume of the backup.</summary>
-    public class RemoveRemoteBackupsHandler
+    public class RemoveRemoteBackupsHandler : EngineOperation<RemoveRemoteBackupsResults>
     {
-        private readonly string m_backendurl;
-        private readonly IOptions m_options;
-        private readonly RemoveRemoteBackupsResults m_results;
-
-        public RemoveRemoteBackupsHandler(string backend, IOptions options, RemoveRemoteBackupsResults results) { m_backendurl = backend; m_options = options; m_results = results; }
+        public RemoveRemoteBackupsHandler(string backend, IOptions options, RemoveRemoteBackupsResults results) : base(backend, options, results) { }
 
         public void Run()
         {
