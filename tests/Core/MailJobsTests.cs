@@ -98,6 +98,44 @@ public class MailJobsTests
     }
 
     [Fact]
+    public async Task ChangeDetectionPassesAMessageWithChangedHeadersAsChanged()
+    {
+        Start();
+        var user = MailServer.NewUser();
+        MailServer.Seed(user, ("INBOX", MailServer.Message("in")));
+        var backup = MailBackup(user);
+        BackUp(backup);
+
+        var options = new global::Core.Options(Runner.GetOptions(Runner.CreateTask(OperationType.MailBackup, backup)));
+        using var client = Prisafen.CloudBackup.Common.DynamicLoader.MailClientLoader.GetModule(options.RawOptions);
+        client.Connect();
+        var inbox = new List<Prisafen.CloudBackup.Common.MailBackup.MailFolderInfo>();
+        client.GetAllFolders().Traverse(inbox.Add);
+        var message = client.GetMessages(inbox[0]).Single();
+        var data = new MemoryStream();
+        message.Message.WriteTo(data);
+
+        using var db = new global::Core.Database.LocalDatabase(backup.DBPath, "Test", true);
+        using var backend = new global::Core.BackendManager(backup.TargetURL, options, new global::Core.BackendWriter(), db);
+        using var store = new global::Core.Operation.BlockStore(backend, db, options);
+        var database = new global::Core.Operation.Backup.BackupDatabase(db);
+        var results = new global::Core.MailBackupResults(default);
+        global::Core.Operation.Backup.Channels.Reset();
+        var stages = Task.WhenAll(
+            Prisafen.CloudBackup.Core.Operation.Backup.MailChangeDetectionProcess.Run(database),
+            Prisafen.CloudBackup.Core.Operation.Backup.MailBlockProcessor.Run(options, database, new global::Core.Operation.Backup.BackupStatsCollector(), results),
+            global::Core.Operation.Backup.DataBlockProcessor.Run(store));
+        var headers = message.Message.Headers.ToDictionary(h => h.Field, h => h.Value);
+        var writer = global::Core.Operation.Backup.Channels.SourceMails.ForWrite;
+        await writer.WriteAsync(new global::Core.Operation.Backup.MailEntry { IsDirectory = true, Path = "/INBOX" });
+        headers["X-Label"] = "changed";
+        await writer.WriteAsync(new global::Core.Operation.Backup.MailEntry { Path = "/INBOX/" + message.UniqueId + ".msg", Data = data.ToArray(), Headers = headers, LastWrite = DateTime.UtcNow });
+        writer.Retire();
+        await stages;
+        Assert.Equal((0L, 1L), (results.AddedMessages, results.ChangedMessages));
+    }
+
+    [Fact]
     public void WrongMailPasswordFailsTheBackupWithTheImapError()
     {
         Start();
