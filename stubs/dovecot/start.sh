@@ -67,6 +67,7 @@ userdb {
 CONF
 /usr/sbin/dovecot -c "$dir/dovecot.conf" stop 2>/dev/null || true
 sleep 1
+rm -f "$dir/run/master.pid"
 /usr/sbin/dovecot -c "$dir/dovecot.conf" </dev/null >/dev/null 2>&1
 for _ in $(seq 50); do
   (exec 3<>/dev/tcp/127.0.0.1/$imap_port) 2>/dev/null && break
