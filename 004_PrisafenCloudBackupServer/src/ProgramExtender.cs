@@ -93,8 +93,8 @@ namespace Prisafen.CloudBackup.Server
             RestoreLastPausedBackups();
             FixMetadataIfNecessary();
             CheckDefaultFilters();
-            ChangePendingBlockSizeForBackups();
             CheckForInterruptedBlockSizeChangeBackups();
+            ChangePendingBlockSizeForBackups();
             DeleteOldMailLogs();
             CutMailLogs();
         }

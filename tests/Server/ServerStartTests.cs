@@ -4,6 +4,7 @@ using Common.Serialization;
 using Prisafen.CloudBackup.Server;
 using Server;
 using Xunit;
+using static Backend.Tests.Core.EngineJobsTests;
 using static Backend.Tests.Server.TestServer;
 
 namespace Backend.Tests.Server;
@@ -60,17 +61,26 @@ public class ServerStartTests
     [Fact]
     public void StartUpChangesAPendingBlockSizeOnlyWhenTheBackupWillNotRestartAndHasNoFailure()
     {
-        Start(() =>
-        {
-            AddBackup("restarts", new() { ["BlockToBeChanged"] = "True", ["RunIfRestart"] = "true" });
-            AddBackup("pending", new() { ["BlockToBeChanged"] = "True" });
-            AddBackup("failed", new() { ["BlockToBeChanged"] = "True", ["FailureReason"] = "SqlCommandTimedOut" });
-            Db.ApplicationSettings.IncompleteBackups = "1";
-            Db.ApplicationSettings.DefaultDblockSize = "8mb";
-        });
+        Start();
+        AddBackup("restarts", new() { ["BlockToBeChanged"] = "True", ["RunIfRestart"] = "true" });
+        var (pending, source) = FileBackup("pending");
+        Assert.NotNull(Run(OperationType.Backup, pending));
+        pending = Db.GetBackup(pending.ID);
+        pending.Metadata["BlockToBeChanged"] = "True";
+        Db.SetMetadata(pending.Metadata, long.Parse(pending.ID));
+        AddBackup("failed", new() { ["BlockToBeChanged"] = "True", ["FailureReason"] = "SqlCommandTimedOut" });
+        Db.ApplicationSettings.IncompleteBackups = "1";
+        Db.ApplicationSettings.DefaultDblockSize = "8mb";
+
+        ProgramExtender.Run();
         var task = Assert.Single(Queued);
         Assert.Equal((OperationType.ChangedDblockSize, "2", "8mb"), (task.Operation, task.BackupID, task.ExtraOptions["dblock-size"]));
-        Assert.False(Db.GetBackup("2").Metadata.ContainsKey("BlockToBeChanged"));
+        Runner.Run(task, true);
+        Assert.Equal(new[] { "1", "3", "4" }, Db.Backups.Select(b => b.ID).Order());
+        var changed = Db.GetBackup("4");
+        Assert.Equal("8mb", changed.Settings.Single(s => s.Name == "dblock-size").Value);
+        Assert.Empty(Db.Backups.Where(b => b.Metadata.ContainsKey("ChangingDblockSize") || b.Metadata.ContainsKey("ToBeDeleted")));
+        Assert.Equal(Snapshot(source), Restored(changed, 0));
         Assert.Equal("True", Db.GetBackup("1").Metadata["BlockToBeChanged"]);
         Assert.Equal("True", Db.GetBackup("3").Metadata["BlockToBeChanged"]);
     }
