@@ -192,7 +192,7 @@ namespace Server
         }
 
         /// <summary>The plug-in's factory of operations, found among the assemblies beside the host start.</summary>
-        private static readonly Lazy<Common.Core.IHandlerCreator> s_creator = new(() => new HandlerCreators().Interfaces.FirstOrDefault()
+        internal static readonly Lazy<Common.Core.IHandlerCreator> s_creator = new(() => new HandlerCreators().Interfaces.FirstOrDefault()
             ?? throw new NotSupportedException("No plug-in offers the project's operations"));
 
         /// <summary>Runs the task's operation; an error is logged and kept in the error log, and null returned.</summary>
@@ -200,12 +200,15 @@ namespace Server
         {
             using var abort = new CancellationTokenSource();
             var backupOperation = data.Operation is OperationType.Backup or OperationType.MailBackup or OperationType.BackupRepair;
+            var settings = Program.DataConnection.ApplicationSettings;
+            // A backup run stays listed as incomplete only when a stop cuts it off.
+            if (backupOperation) settings.IncompleteBackups = Listed(settings.IncompleteBackups, data.BackupID, true);
             try
             {
                 if (Program.LiveControl.ServiceExpired && backupOperation)
                     throw new UserInformationException("The service has expired: no backup runs");
                 var result = Run(data, new Core.Options(GetOptions(data)), abort);
-                if (backupOperation) Succeeded(data.Backup);
+                if (backupOperation && result is not Core.AutoRepairResults { Complete: false }) Succeeded(data.Backup);
                 return result;
             }
             catch (Exception ex)
@@ -214,6 +217,10 @@ namespace Server
                 Program.DataConnection.LogError(data.BackupID, $"{data.Operation} failed: {ex.Message}", ex);
                 if (backupOperation && Utility.GetFailureBackupReason(ex) is var reason && reason != FailureBackupReason.None) Failed(data.Backup, reason);
                 return null;
+            }
+            finally
+            {
+                if (backupOperation) settings.IncompleteBackups = Listed(settings.IncompleteBackups, data.BackupID, false);
             }
         }
 
@@ -320,7 +327,7 @@ namespace Server
             stored.Metadata.Remove("FailureReason");
             Program.DataConnection.SetMetadata(stored.Metadata, long.Parse(stored.ID));
             var settings = Program.DataConnection.ApplicationSettings;
-            settings.InRepairBackups = string.Join(",", (settings.InRepairBackups ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Where(x => x != backup.ID));
+            settings.InRepairBackups = Listed(settings.InRepairBackups, backup.ID, false);
         }
 
         /// <summary>A backup that failed for a known reason is flagged for repair at the next start.</summary>
@@ -331,8 +338,14 @@ namespace Server
             stored.Metadata["FailureReason"] = reason.ToString();
             Program.DataConnection.SetMetadata(stored.Metadata, long.Parse(stored.ID));
             var settings = Program.DataConnection.ApplicationSettings;
-            var ids = (settings.InRepairBackups ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
-            if (!ids.Contains(backup.ID)) settings.InRepairBackups = string.Join(",", ids.Append(backup.ID));
+            settings.InRepairBackups = Listed(settings.InRepairBackups, backup.ID, true);
+        }
+
+        /// <summary>A comma-separated list of backup IDs, with the ID in it or not.</summary>
+        private static string Listed(string ids, string id, bool listed)
+        {
+            var others = (ids ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Where(x => x != id);
+            return string.Join(",", listed ? others.Append(id) : others);
         }
     }
 }

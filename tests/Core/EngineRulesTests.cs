@@ -90,6 +90,20 @@ public class EngineRulesTests
     }
 
     [Fact]
+    public void RepairThatCannotRebuildTheDatabaseLeavesTheBackupInRepair()
+    {
+        Start();
+        var (backup, _) = FileBackup("lost");
+        Run(OperationType.Backup, backup);
+        File.Delete(Directory.GetFiles(new Uri(backup.TargetURL).LocalPath, "*.dblock.*").Single());
+        Assert.Null(Run(OperationType.Backup, backup));
+
+        global::Prisafen.CloudBackup.Server.ProgramExtender.Run();
+        Assert.False(Assert.IsType<AutoRepairResults>(Runner.Run(Assert.Single(Queued), true)).Complete);
+        Assert.Equal(("BlocksInBlocklistsWereUsedAndDoNotExist", backup.ID), (Db.GetBackup(backup.ID).Metadata["FailureReason"], Db.ApplicationSettings.InRepairBackups));
+    }
+
+    [Fact]
     public void AbortionCleanupNeedsTheLocalDatabase()
     {
         Start();
