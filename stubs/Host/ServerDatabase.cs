@@ -21,6 +21,10 @@ namespace Server.Database
         public string[] Sources { get; set; } = Array.Empty<string>();
         public ISetting[] Settings { get; set; } = Array.Empty<ISetting>();
         public IDictionary<string, string> Metadata { get; set; } = new Dictionary<string, string>();
+
+        /// <summary>The store hands out a new object on every read: a stored backup is the one with its ID.</summary>
+        public override bool Equals(object obj) => ReferenceEquals(this, obj) || obj is IBackup b && ID != null && b.ID == ID;
+        public override int GetHashCode() => ID?.GetHashCode() ?? 0;
     }
 
     public class Schedule : ISchedule
