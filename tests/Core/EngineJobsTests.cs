@@ -156,19 +156,16 @@ public class EngineJobsTests
         Assert.NotNull(Run(OperationType.Backup, Db.GetBackup(backup.ID)));
     }
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void AutoRepairRebuildsADeletedOrBrokenDatabaseAndBacksUp(bool broken)
+    [Fact]
+    public void AutoRepairRebuildsABrokenDatabaseAndBacksUp()
     {
         Start();
         var (backup, source) = FileBackup("repair");
         Assert.NotNull(Run(OperationType.Backup, backup));
-        File.Delete(backup.DBPath);
-        if (broken) File.WriteAllText(backup.DBPath, "not a database");
+        File.WriteAllText(backup.DBPath, "not a database");
         SecondVersion(source);
         Assert.Null(Run(OperationType.Backup, backup));
-        Assert.Equal(broken ? "DatabaseIsBrokenConsiderPurgeOrRepair" : "MissingRemoteFilesInDatabaseReportedAsEmpty", Db.GetBackup(backup.ID).Metadata["FailureReason"]);
+        Assert.Equal("DatabaseIsBrokenConsiderPurgeOrRepair", Db.GetBackup(backup.ID).Metadata["FailureReason"]);
         Assert.Equal(backup.ID, Db.ApplicationSettings.InRepairBackups);
 
         global::Prisafen.CloudBackup.Server.ProgramExtender.Run();

@@ -31,10 +31,10 @@ public class MailJobsTests
         return Runner.Run(Assert.Single(Queued, t => t.Operation == OperationType.MailBackup), true);
     }
 
-    private static global::Core.MailRestoreResults Restore(IBackup backup, string user, params string[] paths)
+    private static global::Core.MailRestoreResults Restore(IBackup backup, string user, string version = "0", params string[] paths)
     {
         var operation = ((ApplicationService)Program.ServiceProvider.ApplicationService).EvalRestoreOperation();
-        var options = new Dictionary<string, string> { ["mail-client-user-name"] = user, ["sid"] = "sid", ["tid"] = "tid" };
+        var options = new Dictionary<string, string> { ["mail-client-user-name"] = user, ["sid"] = "sid", ["tid"] = "tid", ["version"] = version };
         return (global::Core.MailRestoreResults)Runner.Run(Runner.CreateTask(operation, backup, options, paths.Length == 0 ? null : paths), true);
     }
 
@@ -93,8 +93,53 @@ public class MailJobsTests
         Assert.Equal((3L, 0L, 0L), (again.MailMessagesToRestore, again.RestoredMailMessages, again.RestoredMailFolders));
 
         var oneFolder = MailServer.NewUser();
-        Restore(backup, oneFolder, "/Work/Sub");
+        Restore(backup, oneFolder, "0", "/Work/Sub");
         Assert.Equal(new[] { "Work/Sub" }, Mailbox(oneFolder).Keys);
+    }
+
+    [Fact]
+    public void RepairOfAMailBackupWhoseDatabaseWasDeletedBacksUpTheMailbox()
+    {
+        Start();
+        var user = MailServer.NewUser();
+        MailServer.Seed(user, ("INBOX", MailServer.Message("in")), ("Work/Sub", MailServer.Message("a")));
+        var backup = MailBackup(user);
+        BackUp(backup);
+        File.Delete(backup.DBPath);
+        Thread.Sleep(1100);
+        MailServer.Seed(user, ("INBOX", MailServer.Message("later")));
+        Assert.Null(BackUp(backup));
+        Assert.Equal("MissingRemoteFilesInDatabaseReportedAsEmpty", Db.GetBackup(backup.ID).Metadata["FailureReason"]);
+
+        global::Prisafen.CloudBackup.Server.ProgramExtender.Run();
+        var repair = Assert.Single(Queued, t => t.Operation == OperationType.BackupRepair);
+        Assert.True(Assert.IsType<global::Core.AutoRepairResults>(Runner.Run(repair, true)).Complete);
+        Assert.Equal(("", ""), (Db.ApplicationSettings.InRepairBackups, Db.ApplicationSettings.IncompleteBackups));
+        var target = MailServer.NewUser();
+        Restore(backup, target);
+        Assert.Equal(Mailbox(user), Mailbox(target));
+    }
+
+    [Fact]
+    public void BlockSizeChangeKeepsTheFoldersAndMessagesOfEveryVersion()
+    {
+        Start();
+        var user = MailServer.NewUser();
+        MailServer.Seed(user, ("INBOX", MailServer.Message("in")), ("Work/Sub", MailServer.Message("a")));
+        var backup = MailBackup(user);
+        BackUp(backup);
+        var first = Mailbox(user);
+        Thread.Sleep(1100);
+        MailServer.Seed(user, ("INBOX", MailServer.Message("later")));
+        BackUp(backup);
+
+        new BlockSizeService().ChangeBlockSizeBackup(Db.GetBackup(backup.ID), "8mb");
+        Runner.Run(Assert.Single(Queued, t => t.Operation == OperationType.ChangedDblockSize), true);
+        var copy = Assert.Single(Db.Backups);
+        File.Delete(copy.DBPath);
+        var target = MailServer.NewUser();
+        Restore(copy, target, "1");
+        Assert.Equal(first, Mailbox(target));
     }
 
     [Fact]

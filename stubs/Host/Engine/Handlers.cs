@@ -118,7 +118,7 @@ namespace Core.Operation
             var filesetId = db.AddFileset(time, db.RegisterRemoteVolume(name, "Files", "Temporary", 0, null));
             foreach (var (fileId, lastModified) in files)
                 db.AddFilesetEntry(filesetId, fileId, lastModified);
-            var (size, hash) = backend.Put(name, FilelistEntry.Write(db.GetFilesetEntries(filesetId)));
+            var (size, hash) = backend.Put(name, FilelistEntry.Write(db.GetFilesetEntries(filesetId), options.RawOptions.GetValueOrDefault("dblocksize-temp-path")?.TrimEnd('/')));
             db.UpdateRemoteVolume(name, "Uploaded", size, hash);
             db.SetState("backup-stage", BackupStage.Completed_SpecificVersion.ToString());
             db.SetState("new-fileset-exists", true.ToString());
@@ -134,6 +134,7 @@ namespace Core.Operation
         private readonly string m_backendurl;
         private readonly IOptions m_options;
         private readonly BackupResults m_results;
+        private readonly CancellationTokenSource m_abortSource;
         private readonly CancellationToken m_abort;
 
         public BackupHandler(string backendurl, IOptions options, BackupResults results, CancellationTokenSource abortTokenSource)
@@ -141,13 +142,23 @@ namespace Core.Operation
             m_backendurl = backendurl;
             m_options = options;
             m_results = results;
-            m_abort = abortTokenSource?.Token ?? default;
+            m_abortSource = abortTokenSource ?? new CancellationTokenSource();
+            m_abort = m_abortSource.Token;
         }
 
         public void Run(string[] sources, IFilter filter) => Run(sources, filter, null);
 
         public void Run(string[] sources, IFilter filter, DateTime? filesetTime)
         {
+            // A backup with no sources whose options name a mail client backs up that mailbox, through the plug-in.
+            if ((sources == null || sources.Length == 0) && m_options.RawOptions.ContainsKey("mail-client-protocol"))
+            {
+                var mail = Server.Runner.s_creator.Value.CreateMailBackupHandler(m_backendurl, m_options, m_abortSource);
+                mail.Initialize(new MailBackupResults(m_abort));
+                mail.Run();
+                m_results.EndTime = DateTime.UtcNow;
+                return;
+            }
             using var db = new LocalDatabase(m_options.Dbpath, "Backup", true);
             using var backend = new BackendManager(m_backendurl, m_options, m_results.BackendWriter, db);
             BackupSteps.Begin(db, backend, m_options, m_results.BackendWriter);

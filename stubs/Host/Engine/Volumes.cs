@@ -46,11 +46,12 @@ namespace Core.Volumes
         public List<(string Hash, long Size)> Blocks { get; set; } = new();
         public List<(string Hash, long Size)> Metadata { get; set; } = new();
 
-        public static byte[] Write(IEnumerable<FilesetEntryData> entries)
+        /// <summary>The list of a version; with a folder given, only the paths below it, with that folder taken off their front.</summary>
+        public static byte[] Write(IEnumerable<FilesetEntryData> entries, string folder = null)
         {
-            var list = entries.Select(e => new FilelistEntry
+            var list = entries.Where(e => folder == null || e.Path.StartsWith(folder + "/") && e.Path.Length > folder.Length + 1).Select(e => new FilelistEntry
             {
-                Path = e.Path, IsFolder = e.IsFolder, Size = e.Length, Hash = e.Hash, Time = e.LastModified.Ticks, Blocks = e.Blocks, Metadata = e.MetadataBlocks,
+                Path = folder == null ? e.Path : e.Path[folder.Length..], IsFolder = e.IsFolder, Size = e.Length, Hash = e.Hash, Time = e.LastModified.Ticks, Blocks = e.Blocks, Metadata = e.MetadataBlocks,
             });
             return Zip(("filelist.json", System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(list))));
         }
