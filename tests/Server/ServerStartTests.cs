@@ -79,7 +79,7 @@ public class ServerStartTests
         Assert.Equal(new[] { "1", "3", "4" }, Db.Backups.Select(b => b.ID).Order());
         var changed = Db.GetBackup("4");
         Assert.Equal("8mb", changed.Settings.Single(s => s.Name == "dblock-size").Value);
-        Assert.Empty(Db.Backups.Where(b => b.Metadata.ContainsKey("ChangingDblockSize") || b.Metadata.ContainsKey("ToBeDeleted")));
+        Assert.DoesNotContain(Db.Backups, b => b.Metadata.ContainsKey("ChangingDblockSize") || b.Metadata.ContainsKey("ToBeDeleted"));
         Assert.Equal(Snapshot(source), Restored(changed, 0));
         Assert.Equal("True", Db.GetBackup("1").Metadata["BlockToBeChanged"]);
         Assert.Equal("True", Db.GetBackup("3").Metadata["BlockToBeChanged"]);
