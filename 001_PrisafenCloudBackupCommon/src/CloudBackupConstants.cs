@@ -10,6 +10,6 @@ namespace Prisafen.CloudBackup.Common
 		
 		public const string ServiceRenewUrl = @"https://panel.prisafen.pl/pk-twoje-backupy.html";
 		
-		public const string ServiceBackupUrl = @"https://www.prisafen.pl/backup/ ";
+		public const string ServiceBackupUrl = @"https://www.prisafen.pl/backup/";
 	}
 }

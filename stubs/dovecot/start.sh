@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the outside servers the tests and the server start talk to: Debian's Dovecot, the real
 # IMAP and POP3 server, on 127.0.0.1 (IMAP port $MAIL_IMAP_PORT, POP3 port $MAIL_POP3_PORT), with
-# no TLS, users from $MAIL_DIR/passwd (user:{PLAIN}password lines; tests add their own) and
+# STARTTLS (a self-signed certificate for 127.0.0.1 that this machine is made to trust; plain logins
+# stay allowed), users from $MAIL_DIR/passwd (user:{PLAIN}password lines; tests add their own) and
 # Maildirs under $MAIL_DIR/mail. Installs Dovecot when missing. Stop it with stop.sh.
 # It also maps the licence API's host name (api. + the backend domain) to 127.0.0.1 in /etc/hosts,
 # where nothing answers: the API stays unreachable, and the diagnostics' name lookup resolves.
@@ -18,12 +19,20 @@ mkdir -p "$dir/run" "$dir/mail"
 chown dovecot:dovecot "$dir/mail"
 [ -f "$dir/passwd" ] || echo 'backup:{PLAIN}secret::::::' > "$dir/passwd"
 chmod 666 "$dir/passwd"
+if [ ! -f "$dir/cert.pem" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 \
+    -addext "subjectAltName=IP:127.0.0.1,DNS:localhost" -keyout "$dir/key.pem" -out "$dir/cert.pem" 2>/dev/null
+fi
+cp "$dir/cert.pem" /usr/local/share/ca-certificates/backend-dovecot.crt
+update-ca-certificates >/dev/null 2>&1
 cat > "$dir/dovecot.conf" <<CONF
 base_dir = $dir/run
 log_path = $dir/dovecot.log
 protocols = imap pop3
 listen = 127.0.0.1
-ssl = no
+ssl = yes
+ssl_cert = <$dir/cert.pem
+ssl_key = <$dir/key.pem
 disable_plaintext_auth = no
 auth_mechanisms = plain
 auth_failure_delay = 0

@@ -61,6 +61,11 @@ public class ActivatorTests
         http.RespondWithJson(Reply(new { valid_to = DateTime.Now.AddDays(30), flags = new { } })).RespondWith("", 500);
         Assert.False(_api.ExpireInfo("tid", "sid").ExpireSoon);
 
+        http.RespondWith("<html>Bad gateway</html>", 502);
+        var gateway = _api.Info("tid", "sid");
+        Assert.True(gateway.Failed);
+        Assert.False(gateway.ServiceOutdated);
+
         var now = new DateTime(2026, 1, 10);
         http.RespondWithJson(new { error = "ServiceOutdated" }, 400).RespondWithJson(Reply(new { time = now }));
         var outdated = _api.ExpireInfo("tid", "sid");

@@ -34,6 +34,7 @@ public class EncryptionTests
     [InlineData("")]
     [InlineData("file:///backup/$dir$?auth-username=u")]
     [InlineData("ftp://h/?auth-password=not_base64!")]
+    [InlineData("ftp://h/?auth-password=abcd1234")]
     public void TargetUrlsWithoutAnEncryptedPasswordPassThrough(string url)
     {
         Assert.Equal(url, _enc.DecryptTargetUrl(url, "s"));

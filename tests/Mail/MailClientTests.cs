@@ -97,6 +97,26 @@ public class MailClientTests
     }
 
     [Fact]
+    public async Task StartTlsRefusesAServerThatDoesNotOfferItBeforeSendingCredentials()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var received = Task.Run(async () =>
+        {
+            using var socket = await listener.AcceptTcpClientAsync();
+            using var stream = socket.GetStream();
+            await stream.WriteAsync("* OK [CAPABILITY IMAP4rev1 AUTH=PLAIN] ready\r\n"u8.ToArray());
+            return await new StreamReader(stream).ReadLineAsync();
+        });
+        var options = MailServer.Options("x");
+        options["mail-client-port"] = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port.ToString();
+        using (var client = MailClientLoader.GetModule(options))
+            Assert.Throws<NotSupportedException>(() => client.Connect());
+        Assert.Null(await received);
+        listener.Stop();
+    }
+
+    [Fact]
     public void MailServiceTellsGoodBadCredentialsAndUnreachableServers()
     {
         var service = new Prisafen.CloudBackup.Server.Services.MailService();

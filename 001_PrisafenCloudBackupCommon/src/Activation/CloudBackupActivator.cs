@@ -235,9 +235,16 @@ namespace Prisafen.CloudBackup.Common.Activation
                 if (exception.InnerException != null && exception.InnerException is FlurlHttpException)
                 {
                     // Reads the error body to tell an outdated service apart from other failures;
-                    // this blocks the thread as well.
+                    // this blocks the thread as well. A body that is not JSON, such as a proxy's
+                    // error page, tells of no outdated service.
                     var task = ((FlurlHttpException) exception.InnerException).GetResponseJsonAsync<CloudBackupResponseResult>();
-                    result.ServiceOutdated = task.Result?.Error == "ServiceOutdated";
+                    try
+                    {
+                        result.ServiceOutdated = task.Result?.Error == "ServiceOutdated";
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
                 return result;
             }

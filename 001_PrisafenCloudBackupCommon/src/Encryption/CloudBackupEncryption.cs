@@ -103,8 +103,9 @@ namespace Prisafen.CloudBackup.Common.Encryption
 			
 			// quick check if can decode
 			var conversionBuffer = new Span<byte>(new byte[password.Length]);
-			// A value that is not Base64 is treated as already plain and is returned unchanged.
-			if(!Convert.TryFromBase64String(password, conversionBuffer, out _))
+			// A value that is not Base64, or does not decode to the "AES" header every encrypted
+			// value starts with, is treated as already plain and is returned unchanged.
+			if(!Convert.TryFromBase64String(password, conversionBuffer, out var length) || !conversionBuffer.Slice(0, length).StartsWith("AES"u8))
 				return targetUrl;
 			
 			var decryptedPass = Decrypt(password, salt);

@@ -95,12 +95,12 @@ namespace Prisafen.CloudBackup.Common.MailBackup
 			// is made.
 			Client.SslProtocols =  SslProtocols.Tls11 | SslProtocols.Tls12 | SslProtocols.Tls13;
 			
-			// Only "ssl-tls" (TLS from the start) and "start-tls" (upgrade when the server offers
-			// it) open a connection here.
+			// Only "ssl-tls" (TLS from the start) and "start-tls" (upgrade with STARTTLS, refused
+			// when the server does not offer it) open a connection here.
 			if(_encryption == "ssl-tls")
 				Client.Connect(_host, _port, true, cancellationToken);
 			else if(_encryption == "start-tls")
-				Client.Connect(_host, _port, SecureSocketOptions.StartTlsWhenAvailable, cancellationToken);
+				Client.Connect(_host, _port, SecureSocketOptions.StartTls, cancellationToken);
 
 			Client.Authenticate(_username, _password, cancellationToken);
 		}
@@ -166,7 +166,7 @@ namespace Prisafen.CloudBackup.Common.MailBackup
 				return inboxFolderName;
 			
 			var pathLower = path.ToLower();
-			if(!pathLower.StartsWith(inboxFolderName.ToLower()))
+			if(!(pathLower + FolderSeparator).StartsWith(inboxFolderName.ToLower() + FolderSeparator))
 			{
 				var folderPath = new StringBuilder();
 				
@@ -191,7 +191,7 @@ namespace Prisafen.CloudBackup.Common.MailBackup
 			var separatorLength = 1;
 			var fromLength = folderNameLength + separatorLength;
 			
-			if(pathLower.StartsWith(inboxFolderName.ToLower()))
+			if((pathLower + FolderSeparator).StartsWith(inboxFolderName.ToLower() + FolderSeparator))
 			{
 				if(path.Length > fromLength)
 					return path.Substring(fromLength);
