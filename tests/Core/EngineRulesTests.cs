@@ -101,6 +101,13 @@ public class EngineRulesTests
         global::Prisafen.CloudBackup.Server.ProgramExtender.Run();
         Assert.False(Assert.IsType<AutoRepairResults>(Runner.Run(Assert.Single(Queued), true)).Complete);
         Assert.Equal(("BlocksInBlocklistsWereUsedAndDoNotExist", backup.ID), (Db.GetBackup(backup.ID).Metadata["FailureReason"], Db.ApplicationSettings.InRepairBackups));
+
+        // Another reason's repair meets the missing volume: its two solutions are each tried once, three attempts of the fourteen.
+        var results = new AutoRepairResults(default);
+        var handler = new HandlerCreator().CreateAutoRepairHandler(backup.TargetURL, OptionsOf(backup, new() { ["failure-reason"] = "DatabaseReportedAsBrokenByCanary" }), new CancellationTokenSource());
+        handler.Initialize(results);
+        handler.Run(backup.Sources, null);
+        Assert.Equal((false, 3 / 14f), (results.Complete, results.OperationProgressUpdater.Progress));
     }
 
     [Fact]

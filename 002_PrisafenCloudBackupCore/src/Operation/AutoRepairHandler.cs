@@ -122,17 +122,17 @@ public class AutoRepairHandler : global::Common.Core.Handler, global::Common.Cor
 
         // Throws KeyNotFoundException if the reason has no entry in the table.
         var solutions = _solutions[_primaryReason].ToList();
-        ApplySolutions(sources, filter, solutions);
+        ApplySolutions(sources, filter, solutions, _primaryReason);
 
         Log.WriteInformationMessage(LogTag, "Run", "Run method completed.");
     }
 
     /// <summary>
-    /// Tries each solution in turn. A failure with the same reason moves to the next solution; a
-    /// different known reason switches to that reason's list by recursion; an unknown reason stops.
-    /// The shared attempt counter bounds the recursion.
+    /// Tries each solution in turn. A failure with the reason of the list moves to the next
+    /// solution; a different known reason switches to that reason's list by recursion; an unknown
+    /// reason stops. The shared attempt counter bounds the recursion.
     /// </summary>
-    private void ApplySolutions(string[] sources, IFilter filter, List<string> solutions)
+    private void ApplySolutions(string[] sources, IFilter filter, List<string> solutions, FailureBackupReason reason)
     {
         foreach (var solution in solutions)
         {
@@ -200,7 +200,7 @@ public class AutoRepairHandler : global::Common.Core.Handler, global::Common.Cor
                     return;
                 }
 
-                if (failureReason == _primaryReason)
+                if (failureReason == reason)
                 {
                     continue;
                 }
@@ -208,7 +208,7 @@ public class AutoRepairHandler : global::Common.Core.Handler, global::Common.Cor
                 // Throws KeyNotFoundException if the new reason has no entry in the table, and the
                 // exception leaves the catch block.
                 var newSolutions = _solutions[failureReason].ToList();
-                ApplySolutions(sources, filter, newSolutions);
+                ApplySolutions(sources, filter, newSolutions, failureReason);
                 return;
             }
         }
