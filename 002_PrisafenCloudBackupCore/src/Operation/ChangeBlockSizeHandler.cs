@@ -95,8 +95,8 @@ namespace Prisafen.CloudBackup.Core.Operation
                 listHandler.Run(null, null);
 
                 string restorePath = GetTemporaryDirectory();
-                // All versions share one restore path on the shared options; it changes only when
-                // deleting it fails.
+                // All versions share one restore path, on the shared options the restores read; it
+                // changes, there too, only when deleting it fails.
                 m_options.RawOptions["restore-path"] = restorePath;
 
                 // The temporary folder must exist before the first backup writes into it.
@@ -156,6 +156,7 @@ namespace Prisafen.CloudBackup.Core.Operation
                             CorrectPaths(db, restorePath);
 
                             restorePath = GetTemporaryDirectory();
+                            m_options.RawOptions["restore-path"] = restorePath;
                         }
                     }
                 }
@@ -305,6 +306,13 @@ namespace Prisafen.CloudBackup.Core.Operation
             foreach (KeyValuePair<long, string> rawPath in newDb.PathPrefixes)
             {
                 string folderUrl = rawPath.Value;
+
+                // A prefix that already names a path of the current database, and is no folder
+                // above the restore path, was corrected by an earlier pass and is kept as it is.
+                if (currentPrefixes.Contains(folderUrl) && !restorePathCorrected.StartsWith(folderUrl))
+                {
+                    continue;
+                }
 
                 // Drops the restore path prefix from each stored folder path.
                 string corrected = folderUrl.Replace(restorePathCorrected, "");
