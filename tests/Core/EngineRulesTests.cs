@@ -41,7 +41,7 @@ public class EngineRulesTests
     }
 
     [Fact]
-    public void PasswordChangeSkipsAVolumeItCannotDecrypt()
+    public void PasswordChangeSkipsAVolumeItCannotDecryptAndFinishesAnInterruptedRename()
     {
         Start();
         var (backup, _) = FileBackup("secret");
@@ -51,6 +51,13 @@ public class EngineRulesTests
         using (var output = File.Create(foreign))
             SharpAESCrypt.SharpAESCrypt.Encrypt("other", new MemoryStream(new byte[] { 1, 2, 3 }), output);
         var before = File.ReadAllBytes(foreign);
+        // A run stopped between deleting a volume and renaming its re-encrypted copy left the copy alone.
+        var dblock = Directory.GetFiles(remote, "*.dblock.zip.aes").Single(f => f != foreign);
+        var plain = new MemoryStream();
+        SharpAESCrypt.SharpAESCrypt.Decrypt(Db.ApplicationSettings.Passphrase, File.OpenRead(dblock), plain);
+        using (var output = File.Create(dblock + ".new"))
+            SharpAESCrypt.SharpAESCrypt.Encrypt("new-salted", new MemoryStream(plain.ToArray()), output);
+        File.Delete(dblock);
 
         var options = OptionsOf(backup, new()
         {
@@ -60,8 +67,9 @@ public class EngineRulesTests
         var results = new ChangePasswordResults();
         handler.Initialize(results);
         handler.Run();
-        Assert.Equal(2, results.ChangedFiles);
+        Assert.Equal(1, results.ChangedFiles);
         Assert.Equal(before, File.ReadAllBytes(foreign));
+        SharpAESCrypt.SharpAESCrypt.Decrypt("new-salted", File.OpenRead(dblock), new MemoryStream());
         Assert.Equal(global::Common.Interface.OperationPhase.ChangeEncryptionPassword_PrepareDatabase, results.OperationProgressUpdater.Phase);
     }
 

@@ -73,9 +73,16 @@ namespace Prisafen.CloudBackup.Core.Operation
                 Log.WriteInformationMessage(LogTag, "ChangePasswordStarted", "Change password process started, found {0} files", allEntries.Count);
 
                 // Leftover ".new" files from an interrupted run are removed before any new ones
-                // are written, so each file can be re-uploaded under the same temporary name.
+                // are written, so each file can be re-uploaded under the same temporary name. One
+                // whose original was already deleted is the only copy left: its rename is finished.
                 foreach (var entry in allEntries.Where(x => x.Name.EndsWith(TemporaryFileExtension)))
                 {
+                    var originalName = entry.Name.Substring(0, entry.Name.Length - TemporaryFileExtension.Length);
+                    if (!allEntries.Any(x => x.Name == originalName))
+                    {
+                        (backend as IListableBackend).Rename(entry.Name, originalName);
+                        continue;
+                    }
                     Log.WriteVerboseMessage(LogTag, "ChangePasswordDeleteTemporary", "Removing temporary file {0}", entry.Name);
                     backend.Delete(entry.Name);
                 }
