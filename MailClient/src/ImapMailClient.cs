@@ -64,8 +64,20 @@ namespace Prisafen.CloudBackup.MailClient
 
 		public override IMailFolder GetFolderByFullName(string fullName) => _client.GetFolder(fullName);
 
+		/// <summary>
+		/// Null when the folder, or its parent, does not exist.
+		/// </summary>
 		public override IMailFolder GetFolderByName(string parentFullName, string name)
-			=> GetFolderByName(string.IsNullOrEmpty(parentFullName) ? GetRootFolder() : _client.GetFolder(parentFullName), name);
+		{
+			try
+			{
+				return GetFolderByName(string.IsNullOrEmpty(parentFullName) ? GetRootFolder() : _client.GetFolder(parentFullName), name);
+			}
+			catch (FolderNotFoundException)
+			{
+				return null;
+			}
+		}
 
 		public override IMailFolder GetFolderByName(IMailFolder folder, string name)
 			=> folder.GetSubfolders(false).FirstOrDefault(x => x.Name == name);

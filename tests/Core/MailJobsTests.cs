@@ -31,10 +31,12 @@ public class MailJobsTests
         return Runner.Run(Assert.Single(Queued, t => t.Operation == OperationType.MailBackup), true);
     }
 
-    private static global::Core.MailRestoreResults Restore(IBackup backup, string user, string version = "0", params string[] paths)
+    private static global::Core.MailRestoreResults Restore(IBackup backup, string user, string version = "0", params string[] paths) => Restore(backup, user, version, false, paths);
+
+    private static global::Core.MailRestoreResults Restore(IBackup backup, string user, string version, bool dryRun, params string[] paths)
     {
         var operation = ((ApplicationService)Program.ServiceProvider.ApplicationService).EvalRestoreOperation();
-        var options = new Dictionary<string, string> { ["mail-client-user-name"] = user, ["sid"] = "sid", ["tid"] = "tid", ["version"] = version };
+        var options = new Dictionary<string, string> { ["mail-client-user-name"] = user, ["sid"] = "sid", ["tid"] = "tid", ["version"] = version, ["dry-run"] = dryRun.ToString() };
         return (global::Core.MailRestoreResults)Runner.Run(Runner.CreateTask(operation, backup, options, paths.Length == 0 ? null : paths), true);
     }
 
@@ -65,6 +67,9 @@ public class MailJobsTests
         Assert.Equal((3L, 0L), (first.AddedMessages, first.ChangedMessages));
 
         var target = MailServer.NewUser();
+        var dryRun = Restore(backup, target, "0", true);
+        Assert.Equal((2L, 0L), (dryRun.MailFoldersToRestore, dryRun.RestoredMailFolders));
+        Assert.Empty(Mailbox(target));
         var restored = Restore(backup, target);
         Assert.Equal((3L, 3L), (restored.MailMessagesToRestore, restored.RestoredMailMessages));
         Assert.Equal(Mailbox(user), Mailbox(target));

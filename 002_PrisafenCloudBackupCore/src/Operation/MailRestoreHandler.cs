@@ -86,6 +86,8 @@ namespace Prisafen.CloudBackup.Core.Operation
                         DoRun(db, filter, _result);
                         db.WriteResults();
                     }
+                    if (_options.RawOptions.ContainsKey("sid") && _options.RawOptions.ContainsKey("tid"))
+                        new CloudBackupActivator().NotifySuccess(_options.RawOptions["tid"], _options.RawOptions["sid"], NotifyAction.restore, _options.BackupName, startTime, DateTime.Now);
                     Log.WriteInformationMessage(LogTag, "Run", "Run method completed.");
 
                     return;
@@ -598,7 +600,8 @@ namespace Prisafen.CloudBackup.Core.Operation
                                 }
                             }
 
-                            if (targetFolder == null)
+                            // A dry run creates no folder, so it has none to bind.
+                            if (targetFolder == null && !_options.Dryrun)
                             {
                                 throw new NullReferenceException($"Restored folder {directoryPath} cannot be null.");
                             }

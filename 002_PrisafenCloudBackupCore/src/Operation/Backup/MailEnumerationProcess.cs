@@ -71,7 +71,8 @@ namespace Prisafen.CloudBackup.Core.Operation.Backup {
         }
 
         private static async IAsyncEnumerable<MailEntry> FetchMessages(MailFolderInfo folder, IMailBackupResults result, IMailClient mailClient) {
-            // Forwards the client's progress events to the operation progress updater.
+            // Forwards the client's progress events to the operation progress updater while this
+            // folder's messages are fetched.
             mailClient.Progress += OnUpdateProgressHandler;
             var messages = mailClient.GetMessages(folder);
             foreach (var m in messages) {
@@ -97,6 +98,7 @@ namespace Prisafen.CloudBackup.Core.Operation.Backup {
 
                 yield return entry;
             }
+            mailClient.Progress -= OnUpdateProgressHandler;
 
             void OnUpdateProgressHandler(object sender, ProgressArgs eventArgs) {
                 result.OperationProgressUpdater.UpdateProgress(eventArgs.Progress);
