@@ -111,9 +111,8 @@ namespace Prisafen.CloudBackup.Server
         }
 
         /// <summary>
-        /// Merges new values into known keys only; unknown keys are dropped unless clearExisting
-        /// emptied the dictionary, in which case nothing is added back and the getters may then
-        /// throw on missing keys.
+        /// Merges new values into known keys only; unknown keys are dropped. clearExisting first
+        /// unsets every known key, so only the new values remain.
         /// </summary>
         public void UpdateSettings(Dictionary<string, string> newsettings, bool clearExisting)
         {
@@ -123,7 +122,8 @@ namespace Prisafen.CloudBackup.Server
             lock (databaseConnection.m_lock)
             {
                 if (clearExisting)
-                    extraSettings.Clear();
+                    foreach (var key in extraSettings.Keys.ToList())
+                        extraSettings[key] = null;
 
                 // Update existing, but retain "extra" settings
                 foreach (var x in newsettings)

@@ -43,9 +43,10 @@ public class BackupServiceTests
         AddBackup("other");
         var backup = AddBackup("mail");
         Program.WorkThread.AddTask(Runner.CreateTask(OperationType.List, Db.GetBackup("1")));
+        Program.WorkThread.AddTask(Runner.CreateTask(OperationType.DeleteAll, null));
         Backups.RunBackup(backup);
         Backups.RunBackup(backup);
-        Assert.Equal(new[] { (OperationType.MailBackup, "2"), (OperationType.List, "1") }, Queued.Select(t => (t.Operation, t.BackupID)));
+        Assert.Equal(new[] { (OperationType.MailBackup, "2"), (OperationType.List, "1"), (OperationType.DeleteAll, null) }, Queued.Select(t => (t.Operation, t.BackupID)));
         Assert.Equal(("imap", Program.InstallationId, "svc"), (Queued[0].ExtraOptions["mail-client-protocol"], Queued[0].ExtraOptions["sid"], Queued[0].ExtraOptions["tid"]));
 
         Backups.ExportConfig(backup.ID);
@@ -203,5 +204,8 @@ public class BackupServiceTests
         Assert.StartsWith("api.cloudbackupnazwa.pl Failed: ", file.Connectivity.ApiConnectivity);
         Assert.StartsWith("127.0.0.1 Failed: ", Assert.Single(file.Connectivity.ApiIpConnectivity));
         Assert.StartsWith("Failed: ", file.Connectivity.FtpConnectivity);
+
+        Start();
+        Assert.Null(new DiagnosticsService().GetDiagnosticFile("agent").Connectivity.FtpConnectivity);
     }
 }

@@ -34,7 +34,7 @@ public class BlockSizeTests
         Assert.Equal((HttpStatusCode.BadRequest, "{\"Error\":\"Invalid token\"}"), await Put("{\"dblock-size\":\"8mb\",\"token\":\"refused\"}"));
         var (code, text) = await Put("{not json");
         Assert.Equal(HttpStatusCode.BadRequest, code);
-        Assert.StartsWith("{\"Error\":\"Unable to parse data object: ", text);
+        Assert.StartsWith("Unable to parse data object: ", Newtonsoft.Json.Linq.JObject.Parse(text)["Error"]!.ToString());
 
         using (var api = new HttpTest())
         {
@@ -67,7 +67,9 @@ public class BlockSizeTests
         AddBackup("plain");
         AddBackup("incomplete", new() { ["RunIfRestart"] = "true" });
         AddBackup("failing", new() { ["FailureReason"] = "Corrupted" });
-        AddBackup("last");
+        var last = AddBackup("last");
+        last.Settings = last.Settings.Where(s => s.Name != "dblock-size").ToArray();
+        Db.AddOrUpdateBackup(last);
         Db.ApplicationSettings.IncompleteBackups = "2";
         Db.ApplicationSettings.DefaultDblockSize = "4mb";
         Db.ApplicationSettings.TargetUrl = "file:///remote/$dir$";
@@ -87,6 +89,11 @@ public class BlockSizeTests
         Assert.Single(Db.GetScheduleIDsFromTags(new[] { "ID=" + copy.ID }));
         Assert.False(first.ExtraOptions.ContainsKey("is-last"));
         Assert.Equal("True", Queued[2].ExtraOptions["is-last"]);
+        Assert.DoesNotContain(Queued[2].BackupCopy.Settings, s => s.Name == "dblock-size");
+
+        Db.ApplicationSettings.DefaultDblockSize = null;
+        new BlockSizeService().ChangeBlockSizeBackup(Db.GetBackup("1"), "8mb");
+        Assert.Equal("8mb", Queued.Last().BackupCopy.Settings.Single(s => s.Name == "dblock-size").Value);
     }
 
     [Fact]

@@ -58,6 +58,43 @@ public class PasswordAndThreadTests
         Assert.Equal("first", ProgramExtender.ExtraServerSettings.PreviousPassphrase);
     }
 
+    [Fact]
+    public async Task PasswordChangeWhileABackupOfTheListRunsIsLeftToTheRetry()
+    {
+        Start();
+        Db.ApplicationSettings.PasswordSalt = "salt";
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var backup = AddBackup("a");
+        backup.Settings = backup.Settings.Where(s => s.Name != "mail-client-protocol").Concat(Backend.Tests.Mail.MailServer.Options("x").Select(x => (ISetting)new global::Server.Database.Setting { Name = x.Key, Value = x.Value })).ToArray();
+        backup.Settings.Single(s => s.Name == "mail-client-port").Value = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port.ToString();
+        Db.AddOrUpdateBackup(backup);
+        AddBackup("b");
+        using var stop = new CancellationTokenSource();
+        Program.WorkThread.Start(stop.Token);
+        ((BackupService)Program.ServiceProvider.BackupService).RunBackup(Db.GetBackup("1"));
+        // The mail server that never greets holds the backup in the work thread.
+        using (var connection = await listener.AcceptTcpClientAsync())
+        {
+            var service = (ChangePasswordService)Program.ServiceProvider.ChangePasswordService;
+            using (var api = new HttpTest())
+            {
+                Assert.StartsWith("A backup is running", Assert.Throws<Exception>(() => service.ChangePassword("first")).Message);
+                api.ShouldNotHaveMadeACall();
+            }
+            Assert.Empty(Queued);
+            Assert.True(service.IsChangePasswordProcessOnGoing());
+            Assert.All(Db.Backups, b => Assert.Equal("True", b.Metadata["ChangingPassword"]));
+            Assert.Equal("first", new CloudBackupEncryption().Decrypt(Db.ApplicationSettings.Passphrase, "salt"));
+        }
+        while (Program.WorkThread.CurrentTask != null)
+            await Task.Delay(50);
+        stop.Cancel();
+        ((ChangePasswordService)Program.ServiceProvider.ChangePasswordService).RetryChangePassword();
+        Assert.Equal(new[] { (OperationType.ChangedPassword, "1"), (OperationType.ChangedPassword, "2") }, Queued.Select(t => (t.Operation, t.BackupID)));
+        listener.Stop();
+    }
+
     private class Probe<T> where T : AbstractBackgroundThread, new()
     {
         public readonly T Thread = new();

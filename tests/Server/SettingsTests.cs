@@ -88,6 +88,8 @@ public class SettingsTests
         Assert.Equal("false", Db.GetSettings(-2).Single(s => s.Name == "is-ppu-service").Value);
         Assert.DoesNotContain(Db.GetSettings(-2), s => s.Name == "unknown");
         Assert.Throws<ArgumentNullException>(() => extra.UpdateSettings(null, false));
+        extra.UpdateSettings(new() { ["mail-logs-check-interval"] = "1h" }, true);
+        Assert.Equal(("1h", "5m", true), (extra.MailLogsCheckInterval, extra.PpuCheckInterval, extra.IsPpuService));
 
         var sanitized = new Dictionary<string, string> { ["cloud-backup-passphrase"] = "p", ["cloud-backup-target-url"] = "u", ["cloud-backup-prev-passphrase"] = "o", ["password-salt"] = "s", ["kept"] = "k" };
         extra.SanitizeSettings(sanitized);

@@ -23,7 +23,7 @@ namespace Prisafen.CloudBackup.Server.Services
         private const string CloudBackupFolder = "Cloud Backup";
 
         public string ServiceRenewUrl { get { return "https://panel.backupvendor.example/backups.html"; } }
-        public string ServiceBackupUrl { get { return "https://www.backupvendor.example/backup/ "; } }
+        public string ServiceBackupUrl { get { return "https://www.backupvendor.example/backup/"; } }
 
         public string DynamicId { get { return "ApplicationService"; } }
 

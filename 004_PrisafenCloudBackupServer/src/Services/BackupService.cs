@@ -90,7 +90,7 @@ public class BackupService : BaseService, IBackupService
         }
 
         // If the backup is already queued, skip it
-        if (Program.WorkThread.CurrentTasks.Any(x => x?.Backup == null || x.Backup.ID == backup.ID))
+        if (Program.WorkThread.CurrentTasks.Any(x => x?.Backup?.ID == backup.ID))
         {
             // Same task is already scheduled to run, skipping
             return;

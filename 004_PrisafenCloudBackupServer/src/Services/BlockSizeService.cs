@@ -256,11 +256,10 @@ namespace Prisafen.CloudBackup.Server.Services
         {
             Log.WriteInformationMessage(LogTag, "ChangeBlockSize","Set block size.");
             var sets = backup.Settings.ToList();
-            if (!string.IsNullOrEmpty(Program.DataConnection.ApplicationSettings.DefaultDblockSize))
+            var blockSizeSettingIndex = sets.FindIndex(x => x.Name == "dblock-size");
+            if (blockSizeSettingIndex >= 0)
             {
-                // When a global default exists, the copy must already hold exactly one dblock-size
-                // setting; Single throws if there is none or more than one.
-                var blockSizeSettingIndex = sets.IndexOf(sets.Single(x => x.Name == "dblock-size"));
+                // Only a dblock-size setting of the copy's own is changed.
                 sets[blockSizeSettingIndex].Value = blockSize;           
             }
             //It doesn't have dblock-size setting becuse it takes the value of the supreme setting.

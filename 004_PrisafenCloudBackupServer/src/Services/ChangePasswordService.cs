@@ -32,8 +32,8 @@ namespace Prisafen.CloudBackup.Server.Services
 
 		public void ChangePasswords(IBackup[] backups, string oldPassPhrase, string newPassPhrase, string newSaltedPassPhrase)
 		{
-			// If the running task belongs to any backup in the list, the whole call returns and no
-			// backup is queued.
+			// If the running task belongs to any backup in the list, no backup is queued: they are
+			// all marked as changing, so RetryChangePassword queues them later, and the call fails.
 			if (Program.WorkThread.Active)
 			{
 				try
@@ -44,7 +44,12 @@ namespace Prisafen.CloudBackup.Server.Services
 						if (backup.Equals(runner))
 						{
 							//dont change the bseckup that would be backuped in active backup court
-							return;
+							foreach (var pending in backups)
+							{
+								pending.Metadata[CHANGING_PASSWORD_METADATA_KEY] = bool.TrueString;
+								Program.DataConnection.SetMetadata(pending.Metadata, long.Parse(pending.ID));
+							}
+							throw new InvalidOperationException("A backup is running: retry the change password process when it ends.");
 						}
 					}
 				}
@@ -82,16 +87,10 @@ namespace Prisafen.CloudBackup.Server.Services
 			// The new passphrase is stored before tasks are queued, so a retry decrypts it from
 			// settings and passes it as the new passphrase.
 			Program.DataConnection.ApplicationSettings.Passphrase = salted;
-			try
-			{
-				var backups = Program.DataConnection.Backups;
-				ChangePasswords(backups, decryptedOldPassphrase, passPhrase,salted);
-			}
-			finally
-			{
-				// The notification is sent in finally, so it also goes out when queuing throws.
-				Activator.NotifySuccess(Program.DataConnection.ApplicationSettings.ServiceId, Program.InstallationId, NotifyAction.ChangePassword,"",begin,DateTime.Now);
-			}
+			// Success is reported only once the tasks are queued.
+			var backups = Program.DataConnection.Backups;
+			ChangePasswords(backups, decryptedOldPassphrase, passPhrase,salted);
+			Activator.NotifySuccess(Program.DataConnection.ApplicationSettings.ServiceId, Program.InstallationId, NotifyAction.ChangePassword,"",begin,DateTime.Now);
 		}
 
 		public void RetryChangePassword()
@@ -108,17 +107,11 @@ namespace Prisafen.CloudBackup.Server.Services
 			var decrypted = _enc.Decrypt(salted, salt);
 
 			var begin = DateTime.Now;
-			try
-			{
-				var backups = Program.DataConnection.Backups
-					.Where(x => x.Metadata != null && x.Metadata.ContainsKey(CHANGING_PASSWORD_METADATA_KEY) &&
-					            x.Metadata[CHANGING_PASSWORD_METADATA_KEY] == bool.TrueString).ToArray();
-				ChangePasswords(backups, old, decrypted, salted);
-			}
-			finally
-			{
-				Activator.NotifySuccess(Program.DataConnection.ApplicationSettings.ServiceId, Program.InstallationId, NotifyAction.ChangePassword,"",begin,DateTime.Now);
-			}
+			var backups = Program.DataConnection.Backups
+				.Where(x => x.Metadata != null && x.Metadata.ContainsKey(CHANGING_PASSWORD_METADATA_KEY) &&
+				            x.Metadata[CHANGING_PASSWORD_METADATA_KEY] == bool.TrueString).ToArray();
+			ChangePasswords(backups, old, decrypted, salted);
+			Activator.NotifySuccess(Program.DataConnection.ApplicationSettings.ServiceId, Program.InstallationId, NotifyAction.ChangePassword,"",begin,DateTime.Now);
 		}
 
 		public void TryChangePassword(string token, string passPhrase)

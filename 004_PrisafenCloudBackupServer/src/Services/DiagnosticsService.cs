@@ -173,10 +173,18 @@ public class DiagnosticsService : BaseService, IDiagnosticsService
             diagnosticFile.Connectivity.ApiConnectivity = $"{apiDomain} Failed: {aliveEx.Message}";
         }
 
-        // Each resolved address is probed on its own so the report shows which one fails. The
-        // lookup is outside any try, so a resolution failure ends the whole report with an
-        // exception.
-        var addressList = Dns.GetHostEntry(apiDomain).AddressList;
+        // Each resolved address is probed on its own so the report shows which one fails. A
+        // failed lookup is recorded and leaves no address to probe.
+        IPAddress[] addressList;
+        try
+        {
+            addressList = Dns.GetHostEntry(apiDomain).AddressList;
+        }
+        catch (Exception dnsEx)
+        {
+            addressList = Array.Empty<IPAddress>();
+            diagnosticFile.Connectivity.ApiIpConnectivity.Add($"{apiDomain} Failed: {dnsEx.Message}");
+        }
         foreach (var ipAdr in addressList)
         {
             try
@@ -191,10 +199,10 @@ public class DiagnosticsService : BaseService, IDiagnosticsService
             }
         }
 
-        // Test if we got credentials
-        _ = options["cloud-backup-passphrase"];
+        // Test if we got credentials; without them the storage is not probed
+        var hasCredentials = options.ContainsKey("cloud-backup-passphrase");
         var extraOptions = new Dictionary<string, string> { { "password-salt", Program.DataConnection.ApplicationSettings.PasswordSalt } };
-        if (!string.IsNullOrEmpty(Program.DataConnection.ApplicationSettings.TargetUrl))
+        if (hasCredentials && !string.IsNullOrEmpty(Program.DataConnection.ApplicationSettings.TargetUrl))
         {
             using var backend = BackendLoader.GetBackend(Program.DataConnection.ApplicationSettings.TargetUrl.Replace("$dir$", ""), extraOptions);
             var ipList = new List<IPAddress>();
@@ -274,7 +282,7 @@ public class DiagnosticsService : BaseService, IDiagnosticsService
                 policyErrors == SslPolicyErrors.None || policyErrors == SslPolicyErrors.RemoteCertificateNameMismatch;
         }
 
-        var client = new HttpClient(handler);
+        using var client = new HttpClient(handler);
 
         return client.GetStringAsync(host).Result;
     }

@@ -126,9 +126,10 @@ namespace Prisafen.CloudBackup.Server.WebServer.RESTMethods
                     info.ReportClientError(Resources.Error,
                         HttpStatusCode.InternalServerError);
                 }
+                return;
             }
 
-            // Reached only after the catch, so an error response has already been written.
+            // Not reached: every path above writes its response and returns.
             info.ReportClientError(Resources.Invalid_request, HttpStatusCode.BadRequest);
         }
     }
