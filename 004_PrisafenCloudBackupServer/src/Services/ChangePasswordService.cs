@@ -44,8 +44,9 @@ namespace Prisafen.CloudBackup.Server.Services
 						if (backup.Equals(runner))
 						{
 							//dont change the bseckup that would be backuped in active backup court
-							foreach (var pending in backups)
+							foreach (var listed in backups)
 							{
+								var pending = Program.DataConnection.GetBackup(listed.ID);
 								pending.Metadata[CHANGING_PASSWORD_METADATA_KEY] = bool.TrueString;
 								Program.DataConnection.SetMetadata(pending.Metadata, long.Parse(pending.ID));
 							}
