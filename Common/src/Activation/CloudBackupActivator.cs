@@ -41,7 +41,7 @@ namespace Prisafen.CloudBackup.Common.Activation
         /// Built once when the class is loaded, so a later change to the backend domain is not
         /// picked up.
         /// </summary>
-        private static readonly string ServiceUrl = string.Format("https://api.{0}:443/backup/1.0", (object) CloudBackupApp.CloudBackupAppBackendDomain);
+        private static readonly string ServiceUrl = string.Format("https://api.{0}:443/backup/1.0", CloudBackupApp.CloudBackupAppBackendDomain);
 
         /// <summary>
         /// Registers the installation and returns the encrypted FTP target URL. Any failure returns
@@ -568,8 +568,8 @@ namespace Prisafen.CloudBackup.Common.Activation
 
             // Truncation counts characters, not bytes, so the encoded payload can exceed 512
             // bytes.
-            string contextNoBom = result.Substring(0, Math.Min(512, result.Length));
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(contextNoBom));
+            string truncatedContext = result.Substring(0, Math.Min(512, result.Length));
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(truncatedContext));
         }
 
         private bool IsContextImapRelated(string context)
