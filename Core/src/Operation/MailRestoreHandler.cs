@@ -360,10 +360,10 @@ namespace Prisafen.CloudBackup.Core.Operation
         {
             var blocksize = options.Blocksize;
             long filenamecount = 0;
-            bool fullbockverification = options.FullBlockVerification;
+            bool fullblockverification = options.FullBlockVerification;
             // Created only for full verification. Otherwise blockok starts true and this null
             // hasher is never touched.
-            HashAlgorithm blockhasher = fullbockverification ? HashAlgorithmHelper.Create(options.BlockHashAlgorithm) : null;
+            HashAlgorithm blockhasher = fullblockverification ? HashAlgorithmHelper.Create(options.BlockHashAlgorithm) : null;
 
             using (var blockmarker = database.CreateBlockMarker())
             using (var filelist = database.GetMissingBlockData(blocks, options.Blocksize))
@@ -395,7 +395,7 @@ namespace Prisafen.CloudBackup.Core.Operation
                             if (targetblock.Size == size)
                             {
                                 // Verify that the new file has the same blocks as expected
-                                var blockok = !fullbockverification;
+                                var blockok = !fullblockverification;
                                 if (!blockok)
                                 {
                                     // Reset before each block because the same instance is reused.
