@@ -35,7 +35,7 @@ namespace Prisafen.CloudBackup.TrayIcon.Notifications
 		/// <summary>
 		/// Button text; without one the binding is unset, so the window's default text shows.
 		/// </summary>
-		public object ButtonText => (object)_notificationButton?.Text ?? AvaloniaProperty.UnsetValue;
+		public object ButtonText => _notificationButton?.Text ?? AvaloniaProperty.UnsetValue;
 
 		/// <summary>
 		/// Message shown by windows that have one (the expiry date).
