@@ -229,10 +229,10 @@ namespace Prisafen.CloudBackup.Server
 
                 foreach (var backupId in backupIds)
                 {
-                    var backupToDelete = Program.DataConnection.GetBackup(backupId);
-                    if (backupToDelete != null &&
-                        backupToDelete.Metadata.ContainsKey("BlockToBeChanged") &&
-                        backupToDelete.Metadata["BlockToBeChanged"] == true.ToString())
+                    var backupToChange = Program.DataConnection.GetBackup(backupId);
+                    if (backupToChange != null &&
+                        backupToChange.Metadata.ContainsKey("BlockToBeChanged") &&
+                        backupToChange.Metadata["BlockToBeChanged"] == true.ToString())
                     {
                         // This stays true only when the backup is in the incomplete or in-repair
                         // list and its RunIfRestart parses as true. A missing or unparseable value
@@ -241,9 +241,9 @@ namespace Prisafen.CloudBackup.Server
                         if (incompleteBackupsList.Contains(backupId) ||
                             inRepairBackupsList.Contains(backupId))
                         {
-                            if (backupToDelete.Metadata.ContainsKey("RunIfRestart"))
+                            if (backupToChange.Metadata.ContainsKey("RunIfRestart"))
                             {
-                                bool.TryParse(backupToDelete.Metadata["RunIfRestart"], out var runIfRestart);
+                                bool.TryParse(backupToChange.Metadata["RunIfRestart"], out var runIfRestart);
                                 if (!runIfRestart)
                                 {
                                     runsIfRestart = false;
@@ -261,9 +261,9 @@ namespace Prisafen.CloudBackup.Server
 
                         // This stays true only when a FailureReason exists and is not Corrupted.
                         var isNotCorrupted = true;
-                        if (backupToDelete.Metadata.ContainsKey("FailureReason"))
+                        if (backupToChange.Metadata.ContainsKey("FailureReason"))
                         {
-                            backupToDelete.Metadata.TryGetValue("FailureReason", out var failureReason);
+                            backupToChange.Metadata.TryGetValue("FailureReason", out var failureReason);
                             if (failureReason == FailureBackupReason.Corrupted.ToString())
                             {
                                 isNotCorrupted = false;
@@ -281,12 +281,12 @@ namespace Prisafen.CloudBackup.Server
                         {
                             // The flag is removed and persisted before the change starts, so an
                             // interrupted change is not applied again on the next start.
-                            backupToDelete.Metadata.Remove("BlockToBeChanged");
+                            backupToChange.Metadata.Remove("BlockToBeChanged");
                             // long.Parse throws on an ID that is not numeric, and that would abort
                             // the rest of Run.
-                            Program.DataConnection.SetMetadata(backupToDelete.Metadata, long.Parse(backupToDelete.ID));
+                            Program.DataConnection.SetMetadata(backupToChange.Metadata, long.Parse(backupToChange.ID));
                             IBlockSizeService blockSizeService = new BlockSizeService();
-                            blockSizeService.ChangeBlockSizeBackup(backupToDelete,
+                            blockSizeService.ChangeBlockSizeBackup(backupToChange,
                                 Program.DataConnection.ApplicationSettings.DefaultDblockSize);
                         }
                     }
@@ -304,7 +304,7 @@ namespace Prisafen.CloudBackup.Server
             IEnumerable<string> backupIds = Program.DataConnection.Backups.Select(x => x.ID);
 
             var dateString = "";
-            var backupId1 = "";
+            var changingBackupId = "";
             foreach (var backupId in backupIds)
             {
                 var backupWhichChangesDblockSize = Program.DataConnection.GetBackup(backupId);
@@ -313,13 +313,13 @@ namespace Prisafen.CloudBackup.Server
                     backupWhichChangesDblockSize.Metadata["ChangingDblockSize"] == true.ToString() &&
                     backupWhichChangesDblockSize.Metadata.ContainsKey("BackupCreated"))
                 {
-                    backupId1 = backupId;
+                    changingBackupId = backupId;
                     dateString = backupWhichChangesDblockSize.Metadata["BackupCreated"];
                     break;
                 }
             }
 
-            if (!string.IsNullOrEmpty(backupId1))
+            if (!string.IsNullOrEmpty(changingBackupId))
             {
                 // backupIds is a deferred Select, so this second loop reads
                 // Program.DataConnection.Backups again.
@@ -332,7 +332,7 @@ namespace Prisafen.CloudBackup.Server
                         backupToDelete.Metadata.ContainsKey("BackupCreated") &&
                         backupToDelete.Metadata["BackupCreated"] == dateString)
                     {
-                        IBackup changedBackup = Program.DataConnection.GetBackup(backupId1);
+                        IBackup changedBackup = Program.DataConnection.GetBackup(changingBackupId);
                         IBlockSizeService blockSizeService = new BlockSizeService();
                         blockSizeService.FixInterruptedChangeBlockSizeBackups(backupToDelete, changedBackup,
                             Program.DataConnection.ApplicationSettings.DefaultDblockSize);
