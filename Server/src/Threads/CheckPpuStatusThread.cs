@@ -21,7 +21,7 @@ namespace Prisafen.CloudBackup.Server.Threads
 
         protected override async Task DoWork()
         {
-            var lastCheck = ExtraServerSettings.NextPpuCheck;
+            var next = ExtraServerSettings.NextPpuCheck;
             var interval = TimeSpan.FromDays(1);
             try
             {
@@ -32,18 +32,18 @@ namespace Prisafen.CloudBackup.Server.Threads
             {
             }
 
-            var nextCheck = GetServerNow();
+            var now = GetServerNow();
             // A scheduled check lying further in the future than one interval is treated as a
             // clock jump, so the check runs now.
-            if (lastCheck - nextCheck > interval)
-                lastCheck = nextCheck - TimeSpan.FromSeconds(1);
+            if (next - now > interval)
+                next = now - TimeSpan.FromSeconds(1);
 
-            if (lastCheck < nextCheck)
+            if (next < now)
             {
                 // Setting LastPpuCheck is expected to move NextPpuCheck forward, and the next line
                 // reads it again to get the new wait.
-                ExtraServerSettings.LastPpuCheck = nextCheck;
-                lastCheck = ExtraServerSettings.NextPpuCheck;
+                ExtraServerSettings.LastPpuCheck = now;
+                next = ExtraServerSettings.NextPpuCheck;
                 if (ExtraServerSettings.IsPpuService && Utility.HasInternetConnection())
                 {
                     // Whether the pause was caused by a top-up is inferred before the link is
@@ -64,7 +64,7 @@ namespace Prisafen.CloudBackup.Server.Threads
 
             // The wait is clamped to between 5 seconds and 1 day. For example, a next check 3 days
             // away waits 1 day and then re-evaluates.
-            var delay = lastCheck - nextCheck;
+            var delay = next - now;
             if (delay.TotalSeconds < 5)
                 delay = TimeSpan.FromSeconds(5);
             if (delay.TotalDays > 1)

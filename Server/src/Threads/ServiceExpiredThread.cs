@@ -36,7 +36,7 @@ namespace Prisafen.CloudBackup.Server.Threads
             if (next - now > interval)
                 next = now.AddSeconds(-1);
 
-            var hasInternetConnection = false;
+            var noInternetConnection = false;
             if (next < now || _forceCheck)
             {
                 lock (_lock)
@@ -93,7 +93,7 @@ namespace Prisafen.CloudBackup.Server.Threads
                         }
                     }
                     else
-                        hasInternetConnection = true;
+                        noInternetConnection = true;
                 }
             }
 
@@ -104,7 +104,7 @@ namespace Prisafen.CloudBackup.Server.Threads
                 delay = TimeSpan.FromDays(1);
 
             // A true flag means a one-minute wait in place of the scheduled delay.
-            await Task.Delay(hasInternetConnection ? TimeSpan.FromMinutes(1) : delay, StoppingToken);
+            await Task.Delay(noInternetConnection ? TimeSpan.FromMinutes(1) : delay, StoppingToken);
         }
     }
 }
