@@ -218,9 +218,9 @@ public class AutoRepairHandler : global::Common.Core.Handler, global::Common.Cor
     {
         Log.WriteInformationMessage(LogTag, LogId, $"Auto repair backup started.");
 
-        var testResults = (BackupResults)_result.BackupResults;
+        var backupResults = (BackupResults)_result.BackupResults;
 
-        using (var backupHandler = new global::Core.Operation.BackupHandler(_backendUrl, _options, testResults, _abortTokenSource))
+        using (var backupHandler = new global::Core.Operation.BackupHandler(_backendUrl, _options, backupResults, _abortTokenSource))
         {
             backupHandler.Run(sources, filter);
         }
@@ -252,8 +252,8 @@ public class AutoRepairHandler : global::Common.Core.Handler, global::Common.Cor
 
         var purgeResults = (PurgeBrokenFilesResults)_result.PurgeBrokenFilesResults;
 
-        var repairHandler = new global::Core.Operation.PurgeBrokenFilesHandler(_backendUrl, _options, purgeResults);
-        repairHandler.Run();
+        var purgeHandler = new global::Core.Operation.PurgeBrokenFilesHandler(_backendUrl, _options, purgeResults);
+        purgeHandler.Run();
 
         Log.WriteInformationMessage(LogTag, LogId, $"Auto repair purge broken files completed.");
     }
