@@ -82,11 +82,11 @@ namespace Prisafen.CloudBackup.Server.Services
                 return false;
             }
 
-            backup.Metadata.TryGetValue("Deleting", out string deletingVar);
+            backup.Metadata.TryGetValue("Deleting", out string deleting);
 
             // Only the exact string "True" counts; a missing entry or any other value means the
             // backup is not being deleted.
-            if (deletingVar == bool.TrueString)
+            if (deleting == bool.TrueString)
             {
                 return true;
             }
